@@ -1,0 +1,13 @@
+namespace PelsaNix
+{
+	public enum ReleaseBranch
+	{
+		Production,
+		Beta,
+		Staging,
+		Alpha,
+		Nightly,
+		Debug,
+		Undefined
+	}
+}
