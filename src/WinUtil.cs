@@ -181,3 +181,15 @@ public class WinUtil {
     }
     #endregion Symlink
 }
+
+public static class WinUtilConsts
+{
+    /// <summary>
+    /// Flags of CreateSymbolicLink.
+    /// </summary>
+    public enum SymbolicLink
+    {
+        File = 0,
+        Directory = 1
+    }
+}

@@ -3,7 +3,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 
-namespace BRIVETOR
+namespace PelsaNix
 {
     public class PropertySet : Dictionary<string, string>, IXmlSerializable
     {

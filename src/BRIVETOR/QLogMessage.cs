@@ -4,7 +4,7 @@ using System.ServiceProcess;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 
-namespace BRIVETOR
+namespace PelsaNix
 {
     /// <summary>
     /// Log entry passed as event data; Options is a flag set, so the Supress* properties test

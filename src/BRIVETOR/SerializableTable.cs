@@ -4,7 +4,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 
-namespace BRIVETOR
+namespace PelsaNix
 {
     /// <summary>
     /// DataTable whose XML form is one TableRow element per row and one child element per column,

@@ -39,7 +39,7 @@ namespace PelsaNix
             Visited = false;
         }
 
-        public Node(string packageName, Guid guid, string minVer, string maxVer, bool Embed, string Condition, bool Uninstall, bool IsRoot)
+        public Node(string packageName, Guid guid, string minVer, string maxVer, bool Embed, string Condition, bool Uninstall, bool IsRoot = false)
         {
             Name = packageName;
             GUID = guid;

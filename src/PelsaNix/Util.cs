@@ -1192,7 +1192,7 @@ namespace PelsaNix
             StringBuilder returnData = new StringBuilder(65536);
             LimeReturnCodes status = (PelsaNix.LIME.LimeApi.Lime_GetLockState(returnData, returnData.Capacity));
             LockStateInfo lockStateInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<LockStateInfo>(returnData.ToString());
-            if (status == LimeReturnCodes.OK)
+            if (status == LimeReturnCodes.LIME_SUCCESS)
             {
                 QLogger.Log("Lock State: " + lockStateInfo.state + ", " + "Message: " + lockStateInfo.errorMessage);
                 lockStatusMessage = lockStateInfo.errorMessage;

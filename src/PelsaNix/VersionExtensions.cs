@@ -103,5 +103,41 @@ public static class VersionExtensions
         return resultVersion;
     }
 
+
+    public static int FullCompareTo(this SemVersion v1, SemVersion v2)
+    {
+        return v1.FullVersion().CompareTo(v2.FullVersion());
+    }
+    public static bool FullEquals(this SemVersion v1, SemVersion v2)
+    {
+        return v1.FullVersion().Equals(v2.FullVersion());
+    }
+
+    /// <summary>
+    /// Absent patch and spin become 0, so 1.2 compares equal to 1.2.0.0; the tags are kept.
+    /// </summary>
+    public static SemVersion FullVersion(this SemVersion v)
+    {
+        return new SemVersion(v.Major, v.Minor, int.Parse(v.Patch) < 0 ? "0" : v.Patch, int.Parse(v.Spin) < 0 ? "0" : v.Spin, v.Prerelease, v.Buildtag);
+    }
+
+    /// <summary>
+    /// Trims the numeric part as System.Version's Trim does; the tags are kept.
+    /// </summary>
+    public static SemVersion Trim(this SemVersion v, int maxComponents = -1, bool addZeroes = false)
+    {
+        var trimmed = v.ToSystemVersion().Trim(maxComponents, addZeroes);
+        return new SemVersion(trimmed.Major, trimmed.Minor, trimmed.Build, trimmed.Revision, v.Prerelease, v.Buildtag);
+    }
+
+    /// <summary>
+    /// The numeric part as a System.Version; the tags are dropped.
+    /// </summary>
+    public static System.Version ToSystemVersion(this SemVersion v)
+    {
+        SemVersion.ToVersion(v.ToString(), out var version);
+        return version;
+    }
+
 }
 }

@@ -265,7 +265,7 @@ namespace PelsaNix.LIME
         /// Zero is the only success value. Every other value, including ones not listed, is a
         /// failure to check for.
         /// </summary>
-        JALRERIO_SUCCESS = 0,     //Success
+        LIME_SUCCESS = 0,     //Success
         /// <summary>
         /// Implicitly 1. The note points at calling the initialize binding first when this comes
         /// back.

@@ -207,7 +207,7 @@ namespace PelsaNix.LIME
         /// <param name="accessTokenSize">Size of the supplied AccessToken buffer in bytes</param>
         /// <param name="errorMsg">LPBSTR buffer to hold any error messages</param>
         /// <param name="errorMsgLength">Size in bytes of the error message buffer</param>
-        /// <returns>JALRERIO_SUCCESS(0) if operation succeeds, and an error code otherwise</returns>
+        /// <returns>LIME_SUCCESS(0) if operation succeeds, and an error code otherwise</returns>
         [DllImport(LIMEWebClientAssemblyName, CharSet = CharSet.Ansi, EntryPoint = "LimeWeb_GetToken", CallingConvention = CallingConvention.Cdecl)]
         public static extern LimeReturnCodes GetToken([MarshalAs(UnmanagedType.LPStr)] StringBuilder accessToken, int accessTokenSize, [MarshalAs(UnmanagedType.LPStr)] StringBuilder errorMsg, int errorMsgLength);
         

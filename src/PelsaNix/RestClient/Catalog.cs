@@ -1,4 +1,3 @@
-using PelsaNix.CoreClient;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,50 +1,9 @@
 using System.Collections.Generic;
 using PelsaNix.LIME;
+using PelsaNix.LIME.Model;
 
 namespace PelsaNix.RestClient
 {
-    /// <summary>
-    /// Data contracts exchanged with the licence server. Property names are matched to the payload
-    /// by name, so renaming one breaks the mapping.
-    /// </summary>
-    public class LicenseFeature
-    {
-        /// <summary>
-        /// Start and end dates stay as strings and are passed on exactly as the server sent them.
-        /// </summary>
-        public string endd { get; set; }
-        public string featureType { get; set; }
-        public string id { get; set; }
-        public int length { get; set; }
-        public string name { get; set; }
-        public string productId { get; set; }
-        public string startd { get; set; }
-    }
-
-    public class License
-    {
-        public string activatedd { get; set; }
-        public string computerKey { get; set; }
-        public int daysUsed { get; set; }
-        public List<LicenseFeature> features { get; set; }
-        public string licenseActivationId { get; set; }
-        public string licenseGroupId { get; set; }
-        public string partnerId { get; set; }
-        public string status { get; set; }
-        public string userId { get; set; }
-        public int versionId { get; set; }
-    }
-
-    /// <summary>
-    /// Server reply to a verify request. The licence record is nested under activationKey.
-    /// </summary>
-    public class LicenseInfo
-    {
-        public License activationKey { get; set; }
-        public string serverTimeUTC { get; set; }
-        public string status { get; set; }
-    }
-
     /// <summary>
     /// The client time is sent alongside the licence so that it can be compared with the server's
     /// serverTimeUTC.

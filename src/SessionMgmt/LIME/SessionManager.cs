@@ -125,7 +125,7 @@ namespace SessionMgmt.LIME
             StringBuilder errorMsg = new StringBuilder(4095);
             PelsaNix.LIME.LimeReturnCodes ret = PelsaNix.LIME.LimeWebClientAPI.LoginV2(username, password, errorMsg, errorMsg.Capacity);
             OauthTokens tokens = null;
-            if (ret == PelsaNix.LIME.LimeReturnCodes.SUCCESS)
+            if (ret == PelsaNix.LIME.LimeReturnCodes.LIME_SUCCESS)
             {
                 tokens = GetWebClientOauthToken();
             }
@@ -142,7 +142,7 @@ namespace SessionMgmt.LIME
             StringBuilder errorMsg = new StringBuilder(4095);
             PelsaNix.LIME.LimeReturnCodes ret = PelsaNix.LIME.LimeWebClientAPI.RefreshAccessTokenV2(errorMsg, errorMsg.Capacity);
             OauthTokens tokens = null;
-            if (ret == PelsaNix.LIME.LimeReturnCodes.SUCCESS)
+            if (ret == PelsaNix.LIME.LimeReturnCodes.LIME_SUCCESS)
             {
                 tokens = GetWebClientOauthToken();
             }
@@ -159,7 +159,7 @@ namespace SessionMgmt.LIME
             StringBuilder accessTokenJson = new StringBuilder(4095);
             StringBuilder errorMsg = new StringBuilder(4095);
             PelsaNix.LIME.LimeReturnCodes ret = PelsaNix.LIME.LimeWebClientAPI.GetToken(accessTokenJson, accessTokenJson.Capacity, errorMsg, errorMsg.Capacity);
-            if (ret == PelsaNix.LIME.LimeReturnCodes.SUCCESS && !String.IsNullOrEmpty(accessTokenJson.ToString()))
+            if (ret == PelsaNix.LIME.LimeReturnCodes.LIME_SUCCESS && !String.IsNullOrEmpty(accessTokenJson.ToString()))
             {
                 try
                 {

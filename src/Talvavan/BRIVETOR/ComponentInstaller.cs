@@ -206,7 +206,7 @@ namespace Talvavan.BRIVETOR
                 if (string.IsNullOrEmpty(binary_path) || !File.Exists(binary_path))
                 {
                     QLogger.Log("Package file for component id is either null or not present {0}, cleaning the component", component.id);
-                    Talvavan.BRIVETOR.PelsaNix.RegistryHelper.ForceClearComponent(component.id);
+                    PelsaNix.RegistryHelper.ForceClearComponent(component.id);
                     Program.PrintMessage("Errors occurred during uninstallation. Some files/processes may remain on system");
                     return ResultCode.OK;
                 }
@@ -224,7 +224,7 @@ namespace Talvavan.BRIVETOR
         //method to decide use of flags based on command call using uninstall or install  
         public static ResultCode AddOrRemove(string packageFile, bool add = false)  //add true for install, add fo false for Uninstall
         {
-            string process = Talvavan.BRIVETOR.PelsaNix.Util.AppLocation;
+            string process = PelsaNix.Util.AppLocation;
             string flag = add == true ? "install" : "uninstall";
             // With a config file but without force, the config is dropped from the arguments for
             // non-.exe packages.
@@ -242,7 +242,7 @@ namespace Talvavan.BRIVETOR
             // Only proceed when running elevated
             if (UACElevation.IsRunAsAdmin())
             {
-                if (!Talvavan.BRIVETOR.PelsaNix.Shell.executeShellCommandWithConsoleOutput(process, processArgs, CommandOutputCallback, out exitCode))
+                if (!PelsaNix.Shell.executeShellCommandWithConsoleOutput(process, processArgs, CommandOutputCallback, out exitCode))
                 {
                     if (add == true)
                     {
@@ -350,7 +350,7 @@ namespace Talvavan.BRIVETOR
                 return ResultCode.BadInput;
             }
 
-            var installation_current_state = Talvavan.BRIVETOR.PelsaNix.ProductHelper.GetInstalledPackages(true);
+            var installation_current_state = PelsaNix.ProductHelper.GetInstalledPackages(true);
             var installed_package = installation_current_state?.Where(p => p.ComponentGUID.ToString() == component.id)
                                         .FirstOrDefault();
 

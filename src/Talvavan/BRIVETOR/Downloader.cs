@@ -165,7 +165,7 @@ namespace Talvavan.BRIVETOR
                     var pfList = _currCatalog.GetDependentProductFeatures(comp.name);
                     foreach (var pf in pfList)
                     {
-                        if (LicenseManager.CheckLicenseInLime( pf.productId, pf.featureId) == QIKLIB.ResultCode.OK)
+                        if (LicenseManager.CheckLicenseInLime( pf.productId, pf.featureId) == QIKLIB.LIME.LimeReturnCodes.LIME_SUCCESS)
                         {
                             QLogger.Log(string.Format("Valid license found for product {0}, feature {1}", pf.productName, pf.featureName));
                             return true;

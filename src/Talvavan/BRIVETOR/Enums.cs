@@ -42,3 +42,22 @@ namespace Talvavan.BRIVETOR
         public SID_AND_ATTRIBUTES Label;
     }
 }
+
+namespace Talvavan.BRIVETOR
+{
+    /// <summary>
+    /// Shell change events for SHChangeNotify.
+    /// </summary>
+    public enum SHCNE : uint
+    {
+        SHCNE_ASSOCCHANGED = 0x08000000
+    }
+
+    /// <summary>
+    /// How SHChangeNotify reads its items.
+    /// </summary>
+    public enum SHCNF : uint
+    {
+        SHCNF_IDLIST = 0x0000
+    }
+}

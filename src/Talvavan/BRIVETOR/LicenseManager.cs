@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 
 using PelsaNix;
 using PelsaNix.LIME;
-using PelsaNix.Component;
 using PelsaNix.RestClient;
 using PelsaNix.LIME.Model;
 
@@ -498,7 +497,7 @@ namespace Talvavan.BRIVETOR
                 Program.PrintMessage("Error connecting to activation server!", true);
                 return ResultCode.LicenceError;
             }
-            if (license.resultCode != ResultCode.OK)
+            if (license.resultCode != LimeReturnCodes.LIME_SUCCESS)
             {
                 Program.PrintMessage($"Licence deactivation failed (error {license.resultCode})", true);
                 return ResultCode.LicenceError;

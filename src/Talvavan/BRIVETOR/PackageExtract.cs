@@ -2,8 +2,7 @@
 
 namespace Talvavan.BRIVETOR
 {
-    using Talvavan.BRIVETOR.PelsaNix;
-    using Talvavan.BRIVETOR.PelsaNix.Installer;
+    using PelsaNix;
     using System;
     using System.IO;
 

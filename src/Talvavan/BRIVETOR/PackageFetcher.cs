@@ -3,8 +3,8 @@ namespace Talvavan.BRIVETOR
     using System;
     using System.IO;
     using System.Linq;
-    using Talvavan.BRIVETOR.PelsaNix;
-    using Talvavan.BRIVETOR.PelsaNix.RestClient;
+    using PelsaNix;
+    using PelsaNix.RestClient;
 
     public static class PackageFetcher
     {

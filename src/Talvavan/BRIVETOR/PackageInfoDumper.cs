@@ -20,7 +20,7 @@ namespace Talvavan.BRIVETOR
         /// The package path takes priority: when PackageFile names an existing file, the component
         /// name is ignored. A null or missing file falls back to the catalog listing.
         /// </summary>
-        public static PelsaNix.ResultCode ShowPackageInfo(RuntimeInfo info, bool isJson = false, bool isc = false, bool showInstalledInfo = false)
+        public static PelsaNix.ResultCode ShowPackageInfo(PelsaNix.RuntimeInfo info, bool isJson = false, bool isc = false, bool showInstalledInfo = false)
         {
             isJsonOutput = isJson;
             showOnlyInstalled = showInstalledInfo;
@@ -39,7 +39,7 @@ namespace Talvavan.BRIVETOR
         /// <summary>
         /// Always returns NotImplemented, so an existing package path never produces output.
         /// </summary>
-        static PelsaNix.ResultCode ShowBRIVETORPackageInfo(RuntimeInfo info)
+        static PelsaNix.ResultCode ShowBRIVETORPackageInfo(PelsaNix.RuntimeInfo info)
         {
             return ResultCode.NotImplemented;
         }
@@ -172,7 +172,7 @@ namespace Talvavan.BRIVETOR
             productInfoWithComponents.components = new List<ComponentInfoMultipleInstall>();
 
 
-            var componentsInfo = ProductHelper.GetInstalledPackages(showOnlyInstalled:true);
+            var componentsInfo = ProductHelper.GetInstalledPackages(excludeBRIVETOR: true);
             foreach (var componentId in coreComponents)
             {
                 var comp = catalog.GetComponent(componentId);
@@ -308,7 +308,7 @@ namespace Talvavan.BRIVETOR
                             }
 
 
-                            var componentsInfo = ProductHelper.GetInstalledPackages(showOnlyInstalled: true);
+                            var componentsInfo = ProductHelper.GetInstalledPackages(excludeBRIVETOR: true);
                             foreach (var componentId in coreComponents)
                             {
                                 var comp = catalog.GetComponent(componentId);
@@ -405,7 +405,7 @@ namespace Talvavan.BRIVETOR
                     {
                         // 203 is the JSON error code for an unknown product, and 202 below is for
                         // an unreadable catalog.
-                        Console.WriteLine(Util.SerialzeObject(new DisplayError(errorCode: 203, errorMsg: err)));
+                        Console.WriteLine(Util.SerialzeObject(new DisplayError(errorCode: 203, errorMessage: err)));
                     }
                     QLogger.LogError(err);
                     return ResultCode.CatalogError;
@@ -420,7 +420,7 @@ namespace Talvavan.BRIVETOR
                 }
                 else
                 {
-                    Console.WriteLine(Util.SerialzeObject(new DisplayError(errorCode: 202, errorMsg: err)));
+                    Console.WriteLine(Util.SerialzeObject(new DisplayError(errorCode: 202, errorMessage: err)));
                 }
                 QLogger.LogError(err);
                 return ResultCode.CatalogReadError;

@@ -32,7 +32,7 @@ namespace Talvavan.BRIVETOR
         /// target folders are set only after both succeed. info.Package and info.BRIVETORReader are
         /// assigned even on failure, and may then be null or stale.
         /// </summary>
-        public static PelsaNix.ResultCode LoadPackage(RuntimeInfo info, bool extractResources=true)
+        public static PelsaNix.ResultCode LoadPackage(PelsaNix.RuntimeInfo info, bool extractResources=true)
         {
             //prepare environment
 
@@ -183,7 +183,7 @@ namespace Talvavan.BRIVETOR
             }
         }
 
-        static PelsaNix.ResultCode extractResourceFiles(RuntimeInfo info)
+        static PelsaNix.ResultCode extractResourceFiles(PelsaNix.RuntimeInfo info)
         {
 
             QLogger.Log("Extracting setup resource files");

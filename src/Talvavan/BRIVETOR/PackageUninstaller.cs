@@ -15,7 +15,6 @@ namespace Talvavan.BRIVETOR
     using static System.Net.Mime.MediaTypeNames;
     using System.Runtime.InteropServices;
     using System.Net.NetworkInformation;
-    using QPMService;
     #region Comments
     /* This file is used for all the cleanup which was done by installer.
      * 1.  Binary file in "Path/PATH" variable
@@ -34,7 +33,7 @@ namespace Talvavan.BRIVETOR
         static QCCReader BRIVETORReader;
         static BRIVETORPackage package;
         static string packageFile;
-        static RuntimeInfo runInfo;
+        static PelsaNix.RuntimeInfo runInfo;
 
         static string scriptErrorMessage;
         static ResultCode cleanupResult;
@@ -56,7 +55,7 @@ namespace Talvavan.BRIVETOR
         /// </summary>
         /// <param name="info"></param>
         /// <returns></returns>
-        public static ResultCode UninstallPackage(RuntimeInfo info)
+        public static ResultCode UninstallPackage(PelsaNix.RuntimeInfo info)
         {
             // All state lives in static fields and is overwritten on each call, so only one
             // uninstall can run at a time in this process.

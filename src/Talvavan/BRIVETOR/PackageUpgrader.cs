@@ -11,7 +11,7 @@ namespace Talvavan.BRIVETOR
 {
     class PackageUpgrader
     {
-        public static Constants.ResultCode UpgradeProduct(string productName)
+        public static ResultCode UpgradeProduct(string productName)
         {
             var installedPackages = ProductHelper.GetInstalledPackages(true);
             installedPackages = installedPackages?.Where(p => p.productName?.ToLower() == productName.ToLower()).ToList();
@@ -19,13 +19,13 @@ namespace Talvavan.BRIVETOR
             if(installedPackages==null || installedPackages.Count==0)
             {
                 Console.WriteLine($"Product/Component '{productName}' is not installed.");
-                return Constants.ResultCode.NotInstalled;
+                return ResultCode.NotInstalled;
             }
 
             Console.Write("connecting...\r");
             
             var login = LimeLogin.CheckLogin(true);
-            if (login != Constants.ResultCode.OK)
+            if (login != ResultCode.OK)
                 return login;
 
             Console.Write("Fetching catalog...\r");
@@ -39,7 +39,7 @@ namespace Talvavan.BRIVETOR
             if(catalog==null)
             {
                 Console.WriteLine("Error downloading product Catalog.");
-                return Constants.ResultCode.DownloadError;
+                return ResultCode.DownloadError;
             }
             
             var upgrades = new List<Tuple<PackageInfo, PackageComponent>>();
@@ -79,7 +79,7 @@ namespace Talvavan.BRIVETOR
             if(upgrades.Count==0)
             {
                 Console.WriteLine("No upgrade required");
-                return Constants.ResultCode.OK;
+                return ResultCode.OK;
             }
 
             foreach(var upgrade in upgrades)
@@ -87,17 +87,17 @@ namespace Talvavan.BRIVETOR
                 UpgradePackage(upgrade.Item1, upgrade.Item2);
             }
 
-            return Constants.ResultCode.OK;
+            return ResultCode.OK;
         }
 
-        private static Constants.ResultCode UpgradePackage(PackageInfo Info, PackageComponent package)
+        private static ResultCode UpgradePackage(PackageInfo Info, PackageComponent package)
         {
             Console.WriteLine($"Upgrading {Info.componentName} to v{Info.NewerVersion}");
 
             if(package.fileTokens == null || package.fileTokens.Count == 0)
             {
                 Console.WriteLine($"  Invalid file token for {Info.componentName}, skipping");
-                return Constants.ResultCode.CatalogError;
+                return ResultCode.CatalogError;
             }
 
             var packageFile = DownloadFile(Info, package.fileTokens[0]);
@@ -105,7 +105,7 @@ namespace Talvavan.BRIVETOR
             if (packageFile == null)
             {
                 Console.WriteLine("  Error downloading package!");
-                return Constants.ResultCode.DownloadError;
+                return ResultCode.DownloadError;
             }
 
             return PackageUpgrader.InstallPackage(packageFile);
@@ -163,7 +163,7 @@ namespace Talvavan.BRIVETOR
             return null;
         }
 
-        private static Constants.ResultCode InstallPackage(string packageFile)
+        private static ResultCode InstallPackage(string packageFile)
         {
             var AppName = Util.AppLocation;
             var args = $"install -silent \"{packageFile}\"";
@@ -184,7 +184,7 @@ namespace Talvavan.BRIVETOR
                 if (!Shell.executeShellCommand(AppName, args, out consoleOut, out ExitCode, null, 60000))
                 {
                     Console.WriteLine("  Could not start installation!");
-                    return Constants.ResultCode.InstallationError;
+                    return ResultCode.InstallationError;
                 }
             }
             else
@@ -192,13 +192,13 @@ namespace Talvavan.BRIVETOR
                 if(!RunBRIVETORServiceCommand(AppName, args, out ExitCode))
                 {
                     Console.WriteLine("  Could not start installation, please run as Administrator");
-                    return Constants.ResultCode.PermissionError;
+                    return ResultCode.PermissionError;
                 }
             }
 
-            Console.WriteLine(ExitCode == (int)Constants.ResultCode.OK ? $"  Done!" : $"  Installation failed! Error {ExitCode} - {(Constants.ResultCode)ExitCode}");
+            Console.WriteLine(ExitCode == (int)ResultCode.OK ? $"  Done!" : $"  Installation failed! Error {ExitCode} - {(ResultCode)ExitCode}");
             
-            return (Constants.ResultCode)ExitCode;
+            return (ResultCode)ExitCode;
         }
 
         private static bool RunBRIVETORServiceCommand(string command, string args, out int exitcode)

@@ -2,7 +2,7 @@ using PelsaNix;
 using System;
 using System.Diagnostics;
 
-namespace Talvavan.BRIVETOR
+namespace PelsaNix
 {
 	public enum ProgressStep
 	{
@@ -41,9 +41,13 @@ namespace Talvavan.BRIVETOR
 		Hidden,
 		Minimal,
 		Interactive,
-		Reduced
+		Reduced,
+		Silent
 	}
+}
 
+namespace Talvavan.BRIVETOR
+{
 	public class RuntimeInfo : EventArgs
 	{
 		public BRIVETORPackage Package;
@@ -57,7 +61,7 @@ namespace Talvavan.BRIVETOR
 		public string PackageFile;
 		public string BeforeExtractionPackageFile;
 		public UIMode GUIMode;           
-		public Constants.ResultCode Result;
+		public ResultCode Result;
 		public ProgressStep step;
 		public int percentage;
 		public ProgressMessageType messageType;

@@ -13,7 +13,7 @@ namespace Talvavan.BRIVETOR
         /// <summary> 
         /// Copy the package locally 
         /// </summary>        
-        public static ResultCode CopyLocally(RuntimeInfo info)
+        public static ResultCode CopyLocally(PelsaNix.RuntimeInfo info)
         {
             // Only self-extracting packages are copied. Any other package gives Error without
             // being changed.
@@ -57,7 +57,7 @@ namespace Talvavan.BRIVETOR
         /// <summary>
         /// Extract the package
         /// </summary>
-        public static ResultCode Extract(RuntimeInfo info)
+        public static ResultCode Extract(PelsaNix.RuntimeInfo info)
         {
             if (info.isSfx)
             {

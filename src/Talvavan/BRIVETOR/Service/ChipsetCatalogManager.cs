@@ -1,4 +1,3 @@
-using Talvavan.BRIVETOR.UI;
 using System;
 using System.Threading.Tasks;
 

@@ -39,7 +39,7 @@ namespace Talvavan.BRIVETOR.Service
                     {
                         //Check license status, and remove if not valid
                         if (LimeApi.Lime_CheckLicense(packageInstallGUID.productID.ToString(), packageInstallGUID.FeatureGUID.ToString()) !=
-                            LimeReturnCodes.LIME_RET_SUCCESS)
+                            LimeReturnCodes.LIME_SUCCESS)
                         {
                             QLogger.Log(eolComponentId + " is installed and doesn't have a valid license");
                             // Only uninstallers that report success are counted; a failed

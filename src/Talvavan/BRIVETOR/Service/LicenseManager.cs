@@ -24,9 +24,9 @@ namespace Talvavan.BRIVETOR.Service
             // The async call is awaited on a pool thread and its result read synchronously; any
             // exception arrives wrapped in AggregateException.
             var result = Task.Run(async () => await SessionHandler.CurrentSession.VerifyLicense()).Result;
-            // Only LIME_RET_SUCCESS counts as verified; any other return code is logged by its
+            // Only LIME_SUCCESS counts as verified; any other return code is logged by its
             // numeric value.
-            if (result != (int)PelsaNix.LIME.LimeReturnCodes.LIME_RET_SUCCESS)
+            if (result != (int)PelsaNix.LIME.LimeReturnCodes.LIME_SUCCESS)
             {
                 QLogger.LogError("Service: VerifyLicense failed with error " + result);
                 return false;

@@ -160,7 +160,7 @@ namespace Talvavan.BRIVETOR.Service
                     username = "";
                 }
 
-                if (LimeApi.InitializeLime(username, Constants.LIMELicenseRoot) != LimeApi.ReturnCode.SUCCESS)
+                if (LimeApi.InitializeLime(username, Constants.LIMELicenseRoot) != LimeReturnCodes.LIME_SUCCESS)
                 {
                     QLogger.LogError(@"Service: InitializeLime failed");
                 }
@@ -211,7 +211,7 @@ namespace Talvavan.BRIVETOR.Service
 
                 QLogger.Log("Service: Initialising ChipsetClient");
 
-                if (ChipsetCatalogApi.InitializeChipsetClient() != ChipsetCatalogApi.ReturnCode.SUCCESS)
+                if (ChipsetCatalogApi.InitializeChipsetClient() != LimeReturnCodes.LIME_SUCCESS)
                 {
                     QLogger.LogError("Service: InitializeChipsetClient failed");
                 }

@@ -1,0 +1,133 @@
+using System;
+using PelsaNix;
+
+namespace Talvavan.BRIVETOR
+{
+    /// <summary>
+    /// The brivetor command line: parses the arguments, sets up the log and the output, runs the
+    /// verb and returns its result code as the exit code.
+    /// </summary>
+    public static class Program
+    {
+        private const string Usage =
+@"Usage: brivetor <verb> [arguments] [options]
+
+Verbs:
+  install <name|package> [-version v] [-branch b] [-config file] [-activatelicense] [-passifinstalled]
+  uninstall <name|package> [-version v]
+  upgrade <name>               repair <name>               check <name>
+  fetch <name> [-version v] [-branch b] [-nocache] [-releasenote] [-projectfile] [-targetarch a]
+  extract <name|package> [target]
+  info [name] [-installed] [-c] [-json]
+  start [/wait] <[product\]app> [args...]
+  login [user [password]] [-usetoken]          logout
+  license [sub-command [id]] [-verbose]
+  lock [key]                   unlock [key]               upload [-telematics]
+  refreshcatalog               cleanup                    cleanpackages
+  broadcast                    help                       version
+
+Options:
+  -silent (-s)  -passive (-p)  -reduced (-r)  -interactive (-i)
+  -force (-f)  -nocheck (-n)  -log (-l) <file>  -console (-stdout)  -verbose (-ver)
+  -json  -service (-svc)";
+
+        public static Version AppVersion => Util.AppVersion;
+
+        [STAThread]
+        static int Main(string[] args)
+        {
+            ResultCode result;
+            try
+            {
+                if (!CmdLine.ParseArgs(args, Sfx.isSFX(Util.AppLocation)))
+                {
+                    Console.WriteLine(Usage);
+                    return (int)ResultCode.InvalidSyntax;
+                }
+                QLogger.Initialize(CmdLine.optionValue(clOptions.Log), CmdLine.hasOption(clOptions.Console), CmdLine.hasOption(clOptions.Verbose));
+                QLogger.Log("brivetor {0}: {1}", AppVersion, Environment.CommandLine);
+                BRIVETORJsonResponse.SetJson(CmdLine.hasOption(clOptions.Json));
+                BRIVETORJsonResponse.InitializeJsonOutput();
+
+                result = Run();
+            }
+            catch (Exception e)
+            {
+                QLogger.LogException(e, "brivetor failed");
+                Console.Error.WriteLine(e.Message);
+                result = ResultCode.Exception;
+            }
+            finally
+            {
+                PackageLoader.ResetPackage();
+            }
+            BRIVETORJsonResponse.PrintBRIVETORJsoResponse(result);
+            QLogger.Log("brivetor result: {0}", result);
+            return (int)result;
+        }
+
+        private static ResultCode Run()
+        {
+            switch (CmdLine.Command)
+            {
+                case clVerbs.Help:
+                    PrintMessage(Usage);
+                    return ResultCode.OK;
+                case clVerbs.Version:
+                    PrintMessage(AppVersion.ToString());
+                    return ResultCode.OK;
+                default:
+                    PrintMessage("The verb " + CmdLine.Command + " is not available yet.");
+                    return ResultCode.NotImplemented;
+            }
+        }
+
+        /// <summary>
+        /// Text for the user: the console, or the JSON response in -json mode.
+        /// </summary>
+        public static void PrintMessage(string message, bool newLine = true)
+        {
+            if (CmdLine.hasOption(clOptions.Json))
+            {
+                BRIVETORJsonResponse.AddresultInfoMessage(message);
+            }
+            else if (newLine)
+            {
+                Console.WriteLine(message);
+            }
+            else
+            {
+                Console.Write(message);
+            }
+        }
+
+        /// <summary>
+        /// Records a package operation's progress in info, logs it, and shows it as far as the
+        /// UI mode lets it through: silent shows errors only, passive no debug lines.
+        /// </summary>
+        public static void ReportProgress(PelsaNix.RuntimeInfo info, ProgressStep step, int percentage, string message, ProgressMessageType type)
+        {
+            info.step = step;
+            info.percentage = percentage;
+            info.message = message;
+            info.messageType = type;
+            info.Reply = ProgressReply.OK;
+
+            if (type == ProgressMessageType.Error || type == ProgressMessageType.Fatal)
+            {
+                QLogger.LogError("[{0}] {1}", step, message);
+            }
+            else
+            {
+                QLogger.Log("[{0}] {1}", step, message);
+            }
+
+            bool show = type == ProgressMessageType.Error || type == ProgressMessageType.Fatal
+                || (info.GUIMode != UIMode.Hidden && info.GUIMode != UIMode.Silent && type != ProgressMessageType.Debug && type != ProgressMessageType.None);
+            if (show && !string.IsNullOrEmpty(message))
+            {
+                PrintMessage(type == ProgressMessageType.Error || type == ProgressMessageType.Fatal ? "ERROR: " + message : message);
+            }
+        }
+    }
+}

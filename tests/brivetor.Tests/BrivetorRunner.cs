@@ -1,0 +1,37 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace Talvavan.BRIVETOR.Tests
+{
+    /// <summary>
+    /// Runs the built brivetor.exe under Mono as a user would, one process a run, since the
+    /// command line is parsed into statics once a process.
+    /// </summary>
+    public static class BrivetorRunner
+    {
+        public static readonly string Exe = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "brivetor.exe");
+
+        public static (int ExitCode, string Output) Run(params string[] args)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(Quote)))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                RedirectStandardInput = true
+            };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var process = Process.Start(start))
+            {
+                process.StandardInput.Close();
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return (process.ExitCode, output + error.Result);
+            }
+        }
+
+        private static string Quote(string arg) => arg.Contains(" ") || arg.Length == 0 ? "\"" + arg + "\"" : arg;
+    }
+}
