@@ -68,7 +68,9 @@ namespace PelsaNix
                 _TargetOS = value;
                 var prop = TypeDescriptor.GetProperties(GetType())["LinuxDistributionUI"];
                 ReadOnlyAttribute attr = (ReadOnlyAttribute)prop.Attributes[typeof(ReadOnlyAttribute)];
-                var fieldToChange = attr.GetType().GetField("isReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
+                // .NET Framework names the flag isReadOnly; Mono keeps it in the property's backing field.
+                var fieldToChange = attr.GetType().GetField("isReadOnly", BindingFlags.Instance | BindingFlags.NonPublic)
+                    ?? attr.GetType().GetField("<IsReadOnly>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
                 if (value == TargetOS.Linux)
                 {
                     fieldToChange.SetValue(attr, false);
@@ -147,7 +149,9 @@ namespace PelsaNix
                 {
                     var prop = TypeDescriptor.GetProperties(GetType())[ReadOnlyAttributeToChange];
                     ReadOnlyAttribute attr = (ReadOnlyAttribute)prop.Attributes[typeof(ReadOnlyAttribute)];
-                    var fieldToChange = attr.GetType().GetField("isReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
+                    // .NET Framework names the flag isReadOnly; Mono keeps it in the property's backing field.
+                var fieldToChange = attr.GetType().GetField("isReadOnly", BindingFlags.Instance | BindingFlags.NonPublic)
+                    ?? attr.GetType().GetField("<IsReadOnly>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
                     if(fieldToChange != null)
                     {
                         fieldToChange.SetValue(attr, isCloEnabled);

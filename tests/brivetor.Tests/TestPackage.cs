@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using PelsaNix;
+
+namespace Talvavan.BRIVETOR.Tests
+{
+    /// <summary>
+    /// Writes a small package with the project's own QCCWriter: the descriptor, then each content
+    /// file as its own block, installed into a custom folder.
+    /// </summary>
+    public class TestPackage
+    {
+        public BRIVETORPackage Package = new BRIVETORPackage();
+        public BRIVETORFileset Content = new BRIVETORFileset("Content") { SetType = BRIVETORFileType.Content };
+        private readonly List<string> sources = new List<string>();
+
+        public TestPackage(string name, string version, string targetFolder, Guid? componentId = null)
+        {
+            Package.Name = name;
+            Package.Properties.DisplayName = name;
+            Package.Properties.Company = "Talvavan";
+            Package.Properties.Version = version;
+            Package.Properties.ComponentID = componentId ?? Guid.NewGuid();
+            Package.Properties.TargetOS = TargetOS.Windows;
+            Package.Properties.TargetArch = TargetArch.x64;
+            Package.Settings["txtProductName"] = name;
+            Package.Settings["txtComponentName"] = name;
+            Package.Settings["chkBoxSharedComponent"] = "False";
+            Package.Settings["CreateDefaultReg"] = "False";
+            Content.Settings["dropSetDestination"] = "Custom";
+            Content.Settings["txtSetDestination"] = targetFolder;
+            Package.Filesets.Add(Content);
+        }
+
+        public TestPackage AddFile(string sourcePath, string destPath)
+        {
+            sources.Add(sourcePath);
+            // Block 1 is the descriptor, so file n is block n + 1.
+            Content.Filelist.Add(new BRIVETORFileInfo(sources.Count + 1, BRIVETORFileType.Content, new FileInfo(sourcePath), destPath));
+            return this;
+        }
+
+        public string Write(string path)
+        {
+            using (var writer = new QCCWriter(path, new QCCParameters(true, CompressMethod.GZIP)))
+            {
+                writer.WriteObject(Package);
+                foreach (string source in sources)
+                {
+                    writer.WriteFile(source);
+                }
+            }
+            return path;
+        }
+    }
+
+    /// <summary>
+    /// A folder that is removed with the test.
+    /// </summary>
+    public sealed class TempFolder : IDisposable
+    {
+        public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "brivetor-test-" + Guid.NewGuid().ToString("N"));
+
+        public TempFolder()
+        {
+            Directory.CreateDirectory(Path);
+        }
+
+        public string File(string name, string text = null)
+        {
+            string path = System.IO.Path.Combine(Path, name);
+            if (text != null)
+            {
+                System.IO.File.WriteAllText(path, text);
+            }
+            return path;
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Path, true); } catch (IOException) { }
+        }
+    }
+}
