@@ -12,6 +12,11 @@ namespace Talvavan.BRIVETOR.Tests
     {
         public static readonly string Exe = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "brivetor.exe");
 
+        /// <summary>
+        /// The home folder of the runs: the sign-in token and the user's files live there.
+        /// </summary>
+        public static string Home = Path.Combine(Path.GetTempPath(), "brivetor-test-home");
+
         public static (int ExitCode, string Output) Run(params string[] args)
         {
             var start = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(Quote)))
@@ -22,6 +27,7 @@ namespace Talvavan.BRIVETOR.Tests
                 RedirectStandardInput = true
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["HOME"] = Home;
             using (var process = Process.Start(start))
             {
                 process.StandardInput.Close();

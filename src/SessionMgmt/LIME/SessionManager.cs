@@ -81,7 +81,7 @@ namespace SessionMgmt.LIME
         private const string APIGEE_CLIENT_ID = "<CLIENT_ID>";
         private const string APIGEE_CLIENT_SECRET = "<CLIENT_SECRET>";
         public static string APIGEE_APPNAME = "BRIVETOREditor";
-        private const string ENDPOINT_URL = "https://api-gateway.example/qpm/v1/lime/";
+        private static readonly string ENDPOINT_URL = System.Configuration.ConfigurationManager.AppSettings["EndpointUrl"] ?? "https://api-gateway.example/qpm/v1/lime/";
         private const string APIGEE_CLIENT_TYPE = "GUI";
         private const string APIGEE_TRACING_ID = "<TRACING_ID>";
         #endregion

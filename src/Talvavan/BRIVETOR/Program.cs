@@ -61,7 +61,11 @@ Options:
             {
                 PackageLoader.ResetPackage();
             }
-            BRIVETORJsonResponse.PrintBRIVETORJsoResponse(result);
+            // Info writes its own JSON.
+            if (CmdLine.Command != clVerbs.Info)
+            {
+                BRIVETORJsonResponse.PrintBRIVETORJsoResponse(result);
+            }
             QLogger.Log("brivetor result: {0}", result);
             return (int)result;
         }
@@ -76,6 +80,15 @@ Options:
                 case clVerbs.Version:
                     PrintMessage(AppVersion.ToString());
                     return ResultCode.OK;
+                case clVerbs.Login:
+                    return LimeLogin.Login(CmdLine.argValue(0), CmdLine.argValue(1), true, CmdLine.hasOption(clOptions.useToken));
+                case clVerbs.Logout:
+                    return LimeLogin.Logout();
+                case clVerbs.RefreshCatalog:
+                    return Downloader.GetCatalog(tryOnline: true) != null ? ResultCode.OK : ResultCode.CatalogError;
+                case clVerbs.Info:
+                    var info = new PelsaNix.RuntimeInfo { PackageFile = CmdLine.argValue(0), ComponentName = CmdLine.argValue(0) };
+                    return PackageInfoDumper.ShowPackageInfo(info, CmdLine.hasOption(clOptions.Json), CmdLine.hasOption(clOptions.c), CmdLine.hasOption(clOptions.Installed));
                 default:
                     PrintMessage("The verb " + CmdLine.Command + " is not available yet.");
                     return ResultCode.NotImplemented;

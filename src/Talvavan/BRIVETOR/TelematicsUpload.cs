@@ -19,7 +19,7 @@ namespace Talvavan.BRIVETOR
         static readonly int MAX_BUFFER_SIZE = 7 * 1024;
         static readonly int MAX_BUFFER_SIZE_VERSION = 1024;
         static readonly int MAX_FILE_SIZE = 2 * 1024 * 1024;
-        static readonly string telematicsBaseurl = "https://telematics-gateway.example/telematics/storage/telematics-prod/";
+        static readonly string telematicsBaseurl = System.Configuration.ConfigurationManager.AppSettings["TelematicsBaseUrl"] ?? "https://telematics-gateway.example/telematics/storage/telematics-prod/";
         static TelematicsApi.ErrorCallback tErrorHandler = null;
         static TelematicsApi.InfoCallback tInfoHandler = null;
 
