@@ -226,6 +226,8 @@ namespace PelsaNix
                 string key = root + "\\" + id;
                 Guid.TryParse(HKLMreadValue(key, "ComponentID") ?? id, out Guid componentId);
                 Guid.TryParse(HKLMreadValue(key, "GUID"), out Guid guid);
+                Guid.TryParse(HKLMreadValue(key, "ProductID"), out Guid productId);
+                Guid.TryParse(HKLMreadValue(key, "FeatureID"), out Guid featureId);
                 packages.Add(new PackageInfo
                 {
                     displayName = HKLMreadValue(key, "DisplayName"),
@@ -240,6 +242,8 @@ namespace PelsaNix
                     publisher = HKLMreadValue(key, "Publisher"),
                     GUID = guid,
                     ComponentGUID = componentId,
+                    productID = productId,
+                    FeatureGUID = featureId,
                     isMultipleInstall = HKLMreadValue(key, "MultipleInstall") == "1",
                     Installations = MultipleInstallationregistry.ReadInstallations(key)
                 });

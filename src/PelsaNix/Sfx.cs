@@ -101,6 +101,9 @@ namespace PelsaNix
                             reader.BaseStream.Flush();
                             prevSize = writer.BaseStream.Position;
                             payload.BaseStream.CopyTo(writer.BaseStream);
+                            // The payload starts at the aligned offset, not at the extractor's end.
+                            footer.PayloadOffset = prevSize;
+                            footerBytes = Util.StructureToByteArray(footer);
                             writer.BaseStream.Write(footerBytes, 0, footerBytes.Length);
                         }
                     }

@@ -17,9 +17,11 @@ namespace Talvavan.BRIVETOR.Tests
         /// </summary>
         public static string Home = Path.Combine(Path.GetTempPath(), "brivetor-test-home");
 
-        public static (int ExitCode, string Output) Run(params string[] args)
+        public static (int ExitCode, string Output) Run(params string[] args) => RunExe(Exe, args);
+
+        public static (int ExitCode, string Output) RunExe(string exe, params string[] args)
         {
-            var start = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(Quote)))
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(Quote)))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

@@ -68,9 +68,9 @@ namespace Talvavan.BRIVETOR.Tests
         private readonly List<object> components = new List<object>();
         private readonly List<object> packages = new List<object>();
 
-        public Catalog AddProduct(string name, string productType, string componentName, string componentId, string installType = "Install")
+        public Catalog AddProduct(string name, string productType, string componentName, string componentId, string installType = "Install", string productId = null)
         {
-            string productId = "p-" + componentId;
+            productId = productId ?? "p-" + componentId;
             products.Add(new
             {
                 id = productId, name, displayName = name, productType, description = name + " product",

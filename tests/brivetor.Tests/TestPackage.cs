@@ -33,6 +33,30 @@ namespace Talvavan.BRIVETOR.Tests
             Package.Filesets.Add(Content);
         }
 
+        public TestPackage AddEnvironmentVariable(string name, string value)
+        {
+            Package.EnvironmentVariables = Table(new[] { "Profile", "Name", "Value", "NoUninstall" }, "Machine", name, value, "False");
+            return this;
+        }
+
+        public TestPackage AddRegistryValue(string keyPath, string valueName, string data)
+        {
+            Package.RegistryCreate = Table(new[] { "Hive", "KeyPath", "ValueName", "Type", "ValueData", "CanFail", "NoUninstall" },
+                "HKLM", keyPath, valueName, "String", data, "False", "False");
+            return this;
+        }
+
+        private static SerializableTable Table(string[] columns, params object[] row)
+        {
+            var table = new SerializableTable();
+            foreach (string column in columns)
+            {
+                table.Columns.Add(column);
+            }
+            table.Rows.Add(row);
+            return table;
+        }
+
         public TestPackage AddFile(string sourcePath, string destPath)
         {
             sources.Add(sourcePath);

@@ -175,7 +175,8 @@ namespace Talvavan.BRIVETOR
 					return false;
 				}
 
-				if (m[0].Groups[1].Length > 0)
+				// Under Mono a rooted path starts with / too; one of more than one segment is no option.
+				if (m[0].Groups[1].Length > 0 && !(arg.StartsWith("/") && arg.IndexOf('/', 1) > 0))
 				{
 					// This arg has a - or /
 					clOptions opt = clOptions.None;

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using PelsaNix;
 
 namespace Talvavan.BRIVETOR
@@ -80,6 +81,15 @@ Options:
                 case clVerbs.Version:
                     PrintMessage(AppVersion.ToString());
                     return ResultCode.OK;
+                case clVerbs.Install:
+                case clVerbs.Uninstall:
+                case clVerbs.Extract:
+                    if (File.Exists(CmdLine.argValue(0)))
+                    {
+                        return RunPackageFile();
+                    }
+                    PrintMessage("The verb " + CmdLine.Command + " is not available yet.");
+                    return ResultCode.NotImplemented;
                 case clVerbs.Login:
                     return LimeLogin.Login(CmdLine.argValue(0), CmdLine.argValue(1), true, CmdLine.hasOption(clOptions.useToken));
                 case clVerbs.Logout:
@@ -92,6 +102,54 @@ Options:
                 default:
                     PrintMessage("The verb " + CmdLine.Command + " is not available yet.");
                     return ResultCode.NotImplemented;
+            }
+        }
+
+        /// <summary>
+        /// install, uninstall or extract of a package file (a self-extracting one is unpacked
+        /// first); for extract, the second argument is the target folder.
+        /// </summary>
+        private static ResultCode RunPackageFile()
+        {
+            var info = new PelsaNix.RuntimeInfo
+            {
+                Command = CmdLine.Command.ToString(),
+                PackageFile = Path.GetFullPath(CmdLine.argValue(0)),
+                GUIMode = CmdLine.hasOption(clOptions.Silent) ? UIMode.Silent
+                    : CmdLine.hasOption(clOptions.Passive) ? UIMode.Minimal
+                    : CmdLine.hasOption(clOptions.Reduced) ? UIMode.Reduced : UIMode.Interactive,
+                byForce = CmdLine.hasOption(clOptions.Force),
+                configFile = CmdLine.optionValue(clOptions.Config),
+                userArgs = CmdLine.optionValue(clOptions.UserArgs)
+            };
+            info.BeforeExtractionPackageFile = info.PackageFile;
+            info.isSfx = Sfx.isSFX(info.PackageFile);
+            if (info.isSfx)
+            {
+                ResultCode copied = SelfExtract.CopyLocally(info);
+                ResultCode extracted = copied == ResultCode.OK ? SelfExtract.Extract(info) : copied;
+                if (extracted != ResultCode.OK)
+                {
+                    ReportProgress(info, ProgressStep.Sfx, -1, "Unable to unpack the package.", ProgressMessageType.Fatal);
+                    return extracted;
+                }
+            }
+
+            ResultCode result = PackageLoader.LoadPackage(info);
+            if (result != ResultCode.OK)
+            {
+                ReportProgress(info, ProgressStep.Done, -1, info.message ?? "Unable to load the package.", ProgressMessageType.Fatal);
+                return result;
+            }
+            switch (CmdLine.Command)
+            {
+                case clVerbs.Install:
+                    return PackageInstaller.InstallPackage(info);
+                case clVerbs.Uninstall:
+                    return PackageUninstaller.UninstallPackage(info);
+                default:
+                    string target = CmdLine.argValue(1);
+                    return PackageInstaller.ExtractPackage(info, target == null ? null : Path.GetFullPath(target));
             }
         }
 
