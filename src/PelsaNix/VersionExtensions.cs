@@ -126,17 +126,19 @@ public static class VersionExtensions
     /// </summary>
     public static SemVersion Trim(this SemVersion v, int maxComponents = -1, bool addZeroes = false)
     {
-        var trimmed = v.ToSystemVersion().Trim(maxComponents, addZeroes);
+        SemVersion.ToVersion(v.ToString(), out var numeric);
+        var trimmed = numeric.Trim(maxComponents, addZeroes);
         return new SemVersion(trimmed.Major, trimmed.Minor, trimmed.Build, trimmed.Revision, v.Prerelease, v.Buildtag);
     }
 
     /// <summary>
-    /// The numeric part as a System.Version; the tags are dropped.
+    /// The numeric part as a System.Version, trimmed as Trim(4) trims, so that it compares
+    /// equal to a trimmed version; the tags are dropped.
     /// </summary>
     public static System.Version ToSystemVersion(this SemVersion v)
     {
         SemVersion.ToVersion(v.ToString(), out var version);
-        return version;
+        return version?.Trim(4);
     }
 
 }

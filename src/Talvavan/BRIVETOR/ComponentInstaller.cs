@@ -77,7 +77,7 @@ namespace Talvavan.BRIVETOR
                         // installs a component that is missing.
                         return InstallComponent(component, true, UpgradeEnabled, action.ToString());
                     case InstallerOptions.UPGRADE:
-                        return InstallComponent(component, false, true, action.ToString());
+                        return InstallComponent(component, false, UpgradeEnabled, action.ToString());
                     case InstallerOptions.UNINSTALL:
                         return UninstallComponent(component, requestedVersion);
                     case InstallerOptions.EXTRACT:
@@ -115,7 +115,7 @@ namespace Talvavan.BRIVETOR
                     case InstallerOptions.INSTALL:
                         return InstallProduct(product, true, UpgradeEnabled, action.ToString());
                     case InstallerOptions.UPGRADE:
-                        return InstallProduct(product, false, true, action.ToString());
+                        return InstallProduct(product, false, UpgradeEnabled, action.ToString());
                     case InstallerOptions.UNINSTALL:
                         return UninstallProduct(product);
                     case InstallerOptions.EXTRACT:

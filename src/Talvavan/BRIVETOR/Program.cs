@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using PelsaNix;
 
 namespace Talvavan.BRIVETOR
@@ -88,8 +89,24 @@ Options:
                     {
                         return RunPackageFile();
                     }
-                    PrintMessage("The verb " + CmdLine.Command + " is not available yet.");
-                    return ResultCode.NotImplemented;
+                    var action = CmdLine.Command == clVerbs.Install ? InstallerOptions.INSTALL
+                        : CmdLine.Command == clVerbs.Uninstall ? InstallerOptions.UNINSTALL : InstallerOptions.EXTRACT;
+                    return ComponentInstaller.LaunchCommandLine(CmdLine.argValue(0), action);
+                case clVerbs.Upgrade:
+                    return ComponentInstaller.LaunchCommandLine(CmdLine.argValue(0), InstallerOptions.UPGRADE);
+                case clVerbs.Check:
+                    // An upgrade that may not upgrade only tells what it would do.
+                    return ComponentInstaller.LaunchCommandLine(CmdLine.argValue(0), InstallerOptions.UPGRADE, false);
+                case clVerbs.Repair:
+                    // The forced reinstall of the installed version.
+                    CmdLine.Options[clOptions.Force] = null;
+                    ComponentInstaller.requestedVersion = ProductHelper.GetInstalledPackages(true)
+                        .FirstOrDefault(p => string.Equals(p.componentName, CmdLine.argValue(0), StringComparison.OrdinalIgnoreCase))?.Version ?? ComponentInstaller.requestedVersion;
+                    return ComponentInstaller.LaunchCommandLine(CmdLine.argValue(0), InstallerOptions.INSTALL);
+                case clVerbs.Fetch:
+                    return PackageFetcher.Fetch(CmdLine.argValue(0), CmdLine.optionValue(clOptions.Version), CmdLine.optionValue(clOptions.Branch),
+                        !CmdLine.hasOption(clOptions.NoCache), CmdLine.hasOption(clOptions.Force), false, CmdLine.hasOption(clOptions.ReleaseNote),
+                        !CmdLine.hasOption(clOptions.ProjectFile), CmdLine.hasOption(clOptions.ProjectFile), CmdLine.optionValue(clOptions.TargetArch));
                 case clVerbs.Login:
                     return LimeLogin.Login(CmdLine.argValue(0), CmdLine.argValue(1), true, CmdLine.hasOption(clOptions.useToken));
                 case clVerbs.Logout:

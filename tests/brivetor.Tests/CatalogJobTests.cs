@@ -1,0 +1,135 @@
+using System;
+using System.IO;
+using System.Linq;
+using PelsaNix;
+using Xunit;
+
+namespace Talvavan.BRIVETOR.Tests
+{
+    /// <summary>
+    /// The gateway stand-in serving a Freemium product whose component has versions 1.0.0 and
+    /// 1.1.0, and a licensed product; brivetor signed in.
+    /// </summary>
+    public sealed class CatalogFixture : IDisposable
+    {
+        public readonly GatewayServer Gateway = new GatewayServer();
+        public readonly string ComponentId = Guid.NewGuid().ToString();
+        public readonly string Target;
+
+        public CatalogFixture()
+        {
+            Target = Gateway.Data.File("installed");
+            string licensedId = Guid.NewGuid().ToString();
+            Directory.CreateDirectory(Gateway.Data.File("files"));
+            var catalog = new Catalog()
+                .AddProduct("Hello Tools", "Freemium", "hellotool", ComponentId, productId: Guid.NewGuid().ToString())
+                .AddProduct("Licensed Suite", "Licensed", "lictool", licensedId, productId: Guid.NewGuid().ToString());
+            foreach (var (id, name, version) in new[] { (ComponentId, "hellotool", "1.0.0"), (ComponentId, "hellotool", "1.1.0"), (licensedId, "lictool", "1.0.0") })
+            {
+                string file = name + "." + version + ".brivetor";
+                string package = new TestPackage(name, version, Target, Guid.Parse(id))
+                    .AddFile(Gateway.Data.File("tool-" + version + ".txt", name + " " + version), "tool.txt")
+                    .Write(Gateway.Data.File(Path.Combine("files", file)));
+                catalog.AddPackage(id, version, file, new FileInfo(package).Length);
+            }
+            Gateway.WriteCatalog(catalog);
+            Gateway.Start();
+            File.Delete(Constants.QPMCatalog);
+            BrivetorRunner.Run("login", "user1", "secret");
+        }
+
+        public void Dispose()
+        {
+            BrivetorRunner.Run("uninstall", "hellotool", "-silent");
+            Gateway.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Jobs on components by name: check, install, upgrade, repair, uninstall, fetch.
+    /// </summary>
+    public class CatalogJobTests : IClassFixture<CatalogFixture>
+    {
+        private readonly CatalogFixture fixture;
+        private string InstalledTool => File.ReadAllText(Path.Combine(fixture.Target, "tool.txt"));
+
+        public CatalogJobTests(CatalogFixture fixture)
+        {
+            this.fixture = fixture;
+            BrivetorRunner.Run("uninstall", "hellotool", "-silent");
+        }
+
+        private static void AssertRun(ResultCode expected, params string[] args)
+        {
+            var (code, output) = BrivetorRunner.Run(args);
+            Assert.True(code == (int)expected, $"{string.Join(" ", args)}: {(ResultCode)code}\n{output}");
+        }
+
+        [Fact]
+        public void CheckTellsWhatAnInstallWouldDo()
+        {
+            var (code, output) = BrivetorRunner.Run("check", "hellotool");
+            Assert.Equal((int)ResultCode.NotInstalled, code);
+            Assert.Contains("Latest available version is v1.1.0", output);
+
+            AssertRun(ResultCode.OK, "install", "hellotool", "-version", "1.0.0");
+            Assert.Equal("hellotool 1.0.0", InstalledTool);
+            (code, output) = BrivetorRunner.Run("check", "hellotool");
+            Assert.Equal((int)ResultCode.NewVersionAvailable, code);
+            Assert.Contains("Latest available version is v1.1.0", output);
+        }
+
+        [Fact]
+        public void UpgradeInstallsTheLatestVersion()
+        {
+            AssertRun(ResultCode.OK, "install", "hellotool", "-version", "1.0.0");
+            AssertRun(ResultCode.OK, "upgrade", "hellotool");
+            Assert.Equal("hellotool 1.1.0", InstalledTool);
+            AssertRun(ResultCode.AlreadyInstalled, "check", "hellotool");
+        }
+
+        [Fact]
+        public void RepairReinstallsTheInstalledVersion()
+        {
+            AssertRun(ResultCode.OK, "install", "hellotool", "-version", "1.0.0");
+            File.Delete(Path.Combine(fixture.Target, "tool.txt"));
+            AssertRun(ResultCode.OK, "repair", "hellotool");
+            Assert.Equal("hellotool 1.0.0", InstalledTool);
+        }
+
+        [Fact]
+        public void UninstallRemovesTheComponent()
+        {
+            AssertRun(ResultCode.OK, "install", "hellotool");
+            AssertRun(ResultCode.OK, "uninstall", "hellotool", "-silent");
+            Assert.False(Directory.Exists(fixture.Target));
+            AssertRun(ResultCode.NotInstalled, "check", "hellotool");
+        }
+
+        [Fact]
+        public void FetchPrintsThePathOfTheDownload()
+        {
+            var (code, output) = BrivetorRunner.Run("fetch", "hellotool", "-version", "1.0.0", "-force");
+            Assert.True(code == (int)ResultCode.OK, output);
+            string path = output.Split('\n').Single(l => l.StartsWith(Constants.packageFetcherIdentifier)).Substring(Constants.packageFetcherIdentifier.Length).Trim();
+            Assert.Equal("hellotool.1.0.0.brivetor", Path.GetFileName(path));
+            Assert.Equal(File.ReadAllBytes(fixture.Gateway.Data.File("files/hellotool.1.0.0.brivetor")), File.ReadAllBytes(path));
+        }
+
+        [Fact]
+        public void LicensedComponentIsNotDownloaded()
+        {
+            var (code, output) = BrivetorRunner.Run("install", "lictool");
+            Assert.NotEqual((int)ResultCode.OK, code);
+            Assert.Contains("Valid license not found for component lictool", output);
+        }
+
+        [Fact]
+        public void UnknownNameIsReported()
+        {
+            var (code, output) = BrivetorRunner.Run("install", "nosuch");
+            Assert.Equal((int)ResultCode.Unknown, code);
+            Assert.Contains("Unknown product/component: 'nosuch'", output);
+        }
+    }
+}
