@@ -23,7 +23,7 @@ Verbs:
   info [name] [-installed] [-c] [-json]
   start [/wait] <[product\]app> [args...]
   login [user [password]] [-usetoken]          logout
-  license [sub-command [id]] [-verbose]
+  license [print [filter]|refresh|activate <id>|deactivate <id>|refreshentitlements [filter]|purge] [-verbose]
   lock [key]                   unlock [key]               upload [-telematics]
   refreshcatalog               cleanup                    cleanpackages
   broadcast                    help                       version
@@ -107,6 +107,26 @@ Options:
                     return PackageFetcher.Fetch(CmdLine.argValue(0), CmdLine.optionValue(clOptions.Version), CmdLine.optionValue(clOptions.Branch),
                         !CmdLine.hasOption(clOptions.NoCache), CmdLine.hasOption(clOptions.Force), false, CmdLine.hasOption(clOptions.ReleaseNote),
                         !CmdLine.hasOption(clOptions.ProjectFile), CmdLine.hasOption(clOptions.ProjectFile), CmdLine.optionValue(clOptions.TargetArch));
+                case clVerbs.License:
+                    return License(CmdLine.argValue(0), CmdLine.argValue(1), CmdLine.hasOption(clOptions.Verbose));
+                case clVerbs.Lock:
+                case clVerbs.Unlock:
+                    if (!LicenseManager.InitializeLIME(false))
+                    {
+                        return ResultCode.LicenceError;
+                    }
+                    LockState before = Util.getLockState(out string message);
+                    ResultCode locked = Util.setLockState(CmdLine.argValue(0) ?? "", CmdLine.Command == clVerbs.Lock ? LockState.LOCK : LockState.UNLOCK);
+                    PrintMessage(string.Format("Lock state: {0}, was {1}", Util.getLockState(out message), before));
+                    return locked;
+                case clVerbs.Upload:
+                    if (!CmdLine.hasOption(clOptions.Telematics))
+                    {
+                        PrintMessage(Usage);
+                        return ResultCode.InvalidSyntax;
+                    }
+                    ResultCode login = LimeLogin.CheckLogin();
+                    return login != ResultCode.OK ? login : TelematicsUpload.CompressUploadTeleMaticsData();
                 case clVerbs.Login:
                     return LimeLogin.Login(CmdLine.argValue(0), CmdLine.argValue(1), true, CmdLine.hasOption(clOptions.useToken));
                 case clVerbs.Logout:
@@ -119,6 +139,33 @@ Options:
                 default:
                     PrintMessage("The verb " + CmdLine.Command + " is not available yet.");
                     return ResultCode.NotImplemented;
+            }
+        }
+
+        /// <summary>
+        /// license [sub-command [id]]: each sub-command is LicenseManager's method of that name;
+        /// refresh is the recovery and verification that the licence table asks for.
+        /// </summary>
+        private static ResultCode License(string subCommand, string id, bool verbose)
+        {
+            switch (subCommand)
+            {
+                case null:
+                case "print":
+                    return LicenseManager.Print(id, verbose);
+                case "refresh":
+                    return LicenseManager.RecoverAndVerify();
+                case "activate":
+                    return LicenseManager.Activate(id);
+                case "deactivate":
+                    return LicenseManager.Deactivate(id);
+                case "refreshentitlements":
+                    return LicenseManager.RefreshEntitlements(false, id);
+                case "purge":
+                    return LicenseManager.Purge();
+                default:
+                    PrintMessage(Usage);
+                    return ResultCode.InvalidSyntax;
             }
         }
 
