@@ -40,6 +40,13 @@ namespace Talvavan.BRIVETOR.Tests
             }
         }
 
-        private static string Quote(string arg) => arg.Contains(" ") || arg.Length == 0 ? "\"" + arg + "\"" : arg;
+        /// <summary>
+        /// Mono splits the argument string as a shell does, where a backslash escapes.
+        /// </summary>
+        private static string Quote(string arg)
+        {
+            arg = arg.Replace("\\", "\\\\");
+            return arg.Contains(" ") || arg.Length == 0 ? "\"" + arg + "\"" : arg;
+        }
     }
 }

@@ -117,6 +117,28 @@ namespace Talvavan.BRIVETOR.Tests
         }
 
         [Fact]
+        public void CleanPackagesEmptiesTheCachesAndFetchFillsThemAgain()
+        {
+            AssertRun(ResultCode.OK, "fetch", "hellotool");
+            AssertRun(ResultCode.OK, "cleanpackages");
+            Assert.Empty(Directory.GetFileSystemEntries(Constants.BRIVETORPackageNewCache));
+            AssertRun(ResultCode.OK, "fetch", "hellotool");
+            Assert.Single(Directory.GetFiles(Constants.BRIVETORPackageNewCache, "*.brivetor", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void CleanupRemovesLeftoversAndKeepsPackages()
+        {
+            AssertRun(ResultCode.OK, "fetch", "hellotool");
+            string leftover = Path.Combine(Constants.BRIVETORPackageNewCache, "BRIVETOR_leftover");
+            Directory.CreateDirectory(leftover);
+            File.WriteAllText(Path.Combine(leftover, "resource.txt"), "left behind");
+            AssertRun(ResultCode.OK, "cleanup");
+            Assert.False(Directory.Exists(leftover));
+            Assert.NotEmpty(Directory.GetFiles(Constants.BRIVETORPackageNewCache, "hellotool.1.1.0.brivetor", SearchOption.AllDirectories));
+        }
+
+        [Fact]
         public void LicensedComponentIsNotDownloaded()
         {
             var (code, output) = BrivetorRunner.Run("install", "lictool");

@@ -22,6 +22,14 @@ namespace Talvavan.BRIVETOR.Tests
             Assert.Equal(typeof(Program).Assembly.GetName().Version.ToString(), output.Trim());
         }
 
+        [Fact]
+        public void BroadcastEndsInItsErrorWhereWindowsIsMissing()
+        {
+            var (code, output) = BrivetorRunner.Run("broadcast");
+            Assert.Equal((int)ResultCode.NotImplemented, code);
+            Assert.Contains("cannot be broadcast", output);
+        }
+
         [Theory]
         [InlineData("nosuchverb")]
         [InlineData("-nosuchoption")]

@@ -127,6 +127,18 @@ Options:
                     }
                     ResultCode login = LimeLogin.CheckLogin();
                     return login != ResultCode.OK ? login : TelematicsUpload.CompressUploadTeleMaticsData();
+                case clVerbs.Start:
+                    return ApplicationStarter.Start(CmdLine.Args, CmdLine.hasOption(clOptions.Wait));
+                case clVerbs.Broadcast:
+                    return Broadcast();
+                case clVerbs.CleanPackages:
+                    return new[] { Constants.BRIVETORPackageNewCache, Constants.BRIVETORPackageCache }
+                        .All(cache => !Directory.Exists(cache) || Util.EmptyDirRecursive(cache)) ? ResultCode.OK : ResultCode.WriteError;
+                case clVerbs.Cleanup:
+                    // The resource folders that package runs unpack, and the configuration files they write.
+                    var leftovers = Directory.Exists(Constants.BRIVETORPackageNewCache) ? Directory.GetDirectories(Constants.BRIVETORPackageNewCache, "BRIVETOR_*") : new string[0];
+                    return leftovers.Append(Path.GetTempPath() + "BRIVETORConfig")
+                        .Select(folder => Util.safeDirectoryDelete(folder, true)).ToList().All(deleted => deleted) ? ResultCode.OK : ResultCode.WriteError;
                 case clVerbs.Login:
                     return LimeLogin.Login(CmdLine.argValue(0), CmdLine.argValue(1), true, CmdLine.hasOption(clOptions.useToken));
                 case clVerbs.Logout:
@@ -139,6 +151,24 @@ Options:
                 default:
                     PrintMessage("The verb " + CmdLine.Command + " is not available yet.");
                     return ResultCode.NotImplemented;
+            }
+        }
+
+        /// <summary>
+        /// Tells running programs that the environment changed; Windows only.
+        /// </summary>
+        private static ResultCode Broadcast()
+        {
+            try
+            {
+                WinUtil.SendMessageTimeout((IntPtr)WinUtil.HWND_BROADCAST, WinUtil.WM_SETTINGCHANGE, IntPtr.Zero, "Environment", WinUtil.SMTO_ABORTIFHUNG, 5000, IntPtr.Zero);
+                return ResultCode.OK;
+            }
+            catch (Exception e) when (e is EntryPointNotFoundException || e is DllNotFoundException)
+            {
+                QLogger.LogException(e, "Broadcast is not available here");
+                PrintMessage("The environment change cannot be broadcast on this system.");
+                return ResultCode.NotImplemented;
             }
         }
 
