@@ -294,6 +294,11 @@ namespace Talvavan.BRIVETOR
 				{
 					Command = clVerbs.Install;
 				}
+				else if (hasOption(clOptions.Service))
+				{
+					// -service runs the background service, which takes no verb.
+					return true;
+				}
 				else
 				{
 					return false;

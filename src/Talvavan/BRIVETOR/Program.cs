@@ -74,6 +74,11 @@ Options:
 
         private static ResultCode Run()
         {
+            if (CmdLine.hasOption(clOptions.Service))
+            {
+                System.ServiceProcess.ServiceBase.Run(new Service.BRIVETORService());
+                return ResultCode.OK;
+            }
             switch (CmdLine.Command)
             {
                 case clVerbs.Help:
