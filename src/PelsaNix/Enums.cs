@@ -37,7 +37,7 @@ namespace PelsaNix
 
     public enum LinuxDistEnum { Debian }
 
-    public enum LinuxDistEnumAll { NotApplicable, Debian }
+    public enum LinuxDistEnumAll { NotApplicable }
 
     public enum LinuxDistPlaceholderWindows { NotApplicable }
 

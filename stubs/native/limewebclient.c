@@ -55,6 +55,17 @@ static int save_tokens(const char *user)
     return write_text(path, json);
 }
 
+/* Issues new tokens for user and reports the outcome in error. */
+static int issue_tokens(const char *user, char *error, int errorSize)
+{
+    if (save_tokens(user) != 0) {
+        copy_out(error, errorSize, "Unable to store the sign-in tokens");
+        return LIME_FILE_ACCESS_ERROR;
+    }
+    copy_out(error, errorSize, "");
+    return LIME_SUCCESS;
+}
+
 /* The user name stored in the token file, or 0 when nobody is signed in. */
 static int stored_user(char *user, size_t size)
 {
@@ -102,12 +113,7 @@ int LimeWeb_LoginV2(const char *user, const char *password, char *error, int err
         copy_out(error, errorSize, "User name and password are required");
         return LIME_INVALID_ID;
     }
-    if (save_tokens(user) != 0) {
-        copy_out(error, errorSize, "Unable to store the sign-in tokens");
-        return LIME_FILE_ACCESS_ERROR;
-    }
-    copy_out(error, errorSize, "");
-    return LIME_SUCCESS;
+    return issue_tokens(user, error, errorSize);
 }
 
 int LimeWeb_GetToken(char *json, int size, char *error, int errorSize)
@@ -133,12 +139,7 @@ int LimeWeb_RefreshAccessTokenV2(char *error, int errorSize)
         copy_out(error, errorSize, "Not signed in");
         return LIME_INVALID_ID;
     }
-    if (save_tokens(user) != 0) {
-        copy_out(error, errorSize, "Unable to store the sign-in tokens");
-        return LIME_FILE_ACCESS_ERROR;
-    }
-    copy_out(error, errorSize, "");
-    return LIME_SUCCESS;
+    return issue_tokens(user, error, errorSize);
 }
 
 int LimeWeb_LogoutV2(char *output, int size)

@@ -36,12 +36,7 @@ namespace Talvavan.BRIVETOR.Tests
 
         private static string Read(string key, string name) => Registry.LocalMachine.OpenSubKey(key)?.GetValue(name)?.ToString();
 
-        /// <summary>
-        /// Mono keeps the registry in folders, and a process does not see keys that another one
-        /// deleted once it has read them, so this looks at the folder.
-        /// </summary>
-        private static bool KeyExists(string key) => Directory.Exists(Path.Combine(
-            Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry", "LocalMachine", key.ToLowerInvariant().Replace('\\', '/')));
+
 
         [Fact]
         public void InstallThenUninstallAPackageFile()
@@ -68,8 +63,8 @@ namespace Talvavan.BRIVETOR.Tests
             (code, output) = BrivetorRunner.Run("uninstall", package, "-silent");
             Assert.True(code == (int)ResultCode.OK, output);
             Assert.False(Directory.Exists(target));
-            Assert.False(KeyExists(ComponentKey));
-            Assert.False(KeyExists(registryKey));
+            Assert.False(MonoRegistry.KeyExists(ComponentKey));
+            Assert.False(MonoRegistry.KeyExists(registryKey));
         }
 
         [Fact]
@@ -81,7 +76,7 @@ namespace Talvavan.BRIVETOR.Tests
             Assert.Equal("tool text", File.ReadAllText(Path.Combine(folder, "tool.txt")));
             Assert.Contains("uninstall", File.ReadAllText(Path.Combine(folder, "Uninstall", "Uninstall.bat")));
             Assert.True(File.Exists(Path.Combine(folder, "Uninstall", "filetest.brivetor")));
-            Assert.False(KeyExists(ComponentKey));
+            Assert.False(MonoRegistry.KeyExists(ComponentKey));
         }
 
         [Fact]
@@ -99,7 +94,7 @@ namespace Talvavan.BRIVETOR.Tests
 
                 (code, output) = BrivetorRunner.Run("uninstall", sfx, "-silent");
                 Assert.True(code == (int)ResultCode.OK, output);
-                Assert.False(KeyExists(ComponentKey));
+                Assert.False(MonoRegistry.KeyExists(ComponentKey));
             }
             finally
             {

@@ -135,12 +135,11 @@ namespace Talvavan.BRIVETOR.Tests
         [Fact]
         public void UnlicensedEndOfLifeComponentIsUninstalled()
         {
-            string key = Path.Combine("/etc/mono/registry/LocalMachine", fixture.EolComponentKey.ToLowerInvariant().Replace('\\', '/'));
-            for (int tries = 0; tries < 120 && Directory.Exists(key); tries++)
+            for (int tries = 0; tries < 120 && MonoRegistry.KeyExists(fixture.EolComponentKey); tries++)
             {
                 Thread.Sleep(500);
             }
-            Assert.False(Directory.Exists(key));
+            Assert.False(MonoRegistry.KeyExists(fixture.EolComponentKey));
             Assert.False(File.Exists(Path.Combine(fixture.Temp.Path, "eol", "eol.txt")));
         }
     }

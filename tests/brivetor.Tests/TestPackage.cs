@@ -106,4 +106,14 @@ namespace Talvavan.BRIVETOR.Tests
             try { Directory.Delete(Path, true); } catch (IOException) { }
         }
     }
+
+    public static class MonoRegistry
+    {
+        /// <summary>
+        /// Mono keeps the registry in folders, and a process does not see keys that another one
+        /// deleted once it has read them, so this looks at the key's folder.
+        /// </summary>
+        public static bool KeyExists(string hklmKey) => Directory.Exists(Path.Combine(
+            Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry", "LocalMachine", hklmKey.ToLowerInvariant().Replace('\\', '/')));
+    }
 }

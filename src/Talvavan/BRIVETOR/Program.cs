@@ -21,7 +21,7 @@ Verbs:
   fetch <name> [-version v] [-branch b] [-nocache] [-releasenote] [-projectfile] [-targetarch a]
   extract <name|package> [target]
   info [name] [-installed] [-c] [-json]
-  start [/wait] <[product\]app> [args...]
+  start [/wait] <[$product\]app> [args...]
   login [user [password]] [-usetoken]          logout
   license [print [filter]|refresh|activate <id>|deactivate <id>|refreshentitlements [filter]|purge] [-verbose]
   lock [key]                   unlock [key]               upload [-telematics]
@@ -125,11 +125,7 @@ Options:
                     PrintMessage(string.Format("Lock state: {0}, was {1}", Util.getLockState(out message), before));
                     return locked;
                 case clVerbs.Upload:
-                    if (!CmdLine.hasOption(clOptions.Telematics))
-                    {
-                        PrintMessage(Usage);
-                        return ResultCode.InvalidSyntax;
-                    }
+                    // What there is to upload is the telematics (-telematics).
                     ResultCode login = LimeLogin.CheckLogin();
                     return login != ResultCode.OK ? login : TelematicsUpload.CompressUploadTeleMaticsData();
                 case clVerbs.Start:
