@@ -41,10 +41,7 @@ namespace Talvavan.BRIVETOR
     {
         public SID_AND_ATTRIBUTES Label;
     }
-}
 
-namespace Talvavan.BRIVETOR
-{
     /// <summary>
     /// Shell change events for SHChangeNotify.
     /// </summary>

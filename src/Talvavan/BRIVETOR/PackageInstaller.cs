@@ -33,7 +33,6 @@ namespace Talvavan.BRIVETOR
         static string scriptErrorMessage;
         static List<string> binaries = new List<string>();
         static bool nocheck = false;
-        static bool byForce = false;
 
         /// <summary>
         /// Installs the package that PackageLoader loaded into info. An extract-only package gets
@@ -44,7 +43,6 @@ namespace Talvavan.BRIVETOR
             runInfo = info;
             package = info.Package;
             nocheck = CmdLine.hasOption(clOptions.NoCheck);
-            byForce = CmdLine.hasOption(clOptions.Force);
             binaries.Clear();
             bool extractOnly = package.Properties.InstallType == ExtractInstallType;
 

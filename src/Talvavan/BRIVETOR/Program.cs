@@ -125,7 +125,7 @@ Options:
                     PrintMessage(string.Format("Lock state: {0}, was {1}", Util.getLockState(out message), before));
                     return locked;
                 case clVerbs.Upload:
-                    // What there is to upload is the telematics (-telematics).
+                    // The telematics files are all there is to upload (-telematics).
                     ResultCode login = LimeLogin.CheckLogin();
                     return login != ResultCode.OK ? login : TelematicsUpload.CompressUploadTeleMaticsData();
                 case clVerbs.Start:
@@ -150,8 +150,8 @@ Options:
                     var info = new PelsaNix.RuntimeInfo { PackageFile = CmdLine.argValue(0), ComponentName = CmdLine.argValue(0) };
                     return PackageInfoDumper.ShowPackageInfo(info, CmdLine.hasOption(clOptions.Json), CmdLine.hasOption(clOptions.c), CmdLine.hasOption(clOptions.Installed));
                 default:
-                    PrintMessage("The verb " + CmdLine.Command + " is not available yet.");
-                    return ResultCode.NotImplemented;
+                    PrintMessage(Usage);
+                    return ResultCode.InvalidSyntax;
             }
         }
 
@@ -179,7 +179,7 @@ Options:
         /// </summary>
         private static ResultCode License(string subCommand, string id, bool verbose)
         {
-            switch (subCommand)
+            switch (subCommand?.ToLowerInvariant())
             {
                 case null:
                 case "print":
