@@ -9,6 +9,7 @@ using PelsaNix;
 public static class QLogger
 {
     private static readonly object fileLock = new object();
+    private static readonly int pid = System.Diagnostics.Process.GetCurrentProcess().Id;
 
     public static string CurrentLogFile { get; private set; } = Path.Combine(Path.GetTempPath(), "brivetor.log");
     public static bool EchoToConsole { get; set; }
@@ -49,7 +50,7 @@ public static class QLogger
         {
             return;
         }
-        entry.PID = System.Diagnostics.Process.GetCurrentProcess().Id;
+        entry.PID = pid;
         string text = Format(entry.Message, entry.Args);
         if (entry.Exception != null && entry.Level == QLogLevel.Exception)
         {

@@ -11,7 +11,6 @@
 // It is also the licence server, and it refuses every activation, deactivation, verification and
 // recovery. Start: mono QpmServer.exe <data folder> [port]   (port 8780 unless given)
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -69,7 +68,7 @@ namespace QpmServer
             }
             else if (path.StartsWith("/releasenotes/") || path.StartsWith("/cloudfront.net/qikprojfiles/"))
             {
-                ServeFile(context, Path.Combine(data, Unescaped(request, path)));
+                ServeFile(context, Path.Combine(data, DataFileOf(request, path)));
             }
             else if (path.StartsWith(Telematics) && request.HttpMethod == "PUT")
             {
@@ -178,7 +177,10 @@ namespace QpmServer
             return name == null ? null : Path.Combine(data, "files", name);
         }
 
-        private static string Unescaped(HttpListenerRequest request, string path) => path.TrimStart('/').Replace("cloudfront.net/qikprojfiles/", "projectfiles/" + request.QueryString["c"] + "/" + request.QueryString["v"] + "/");
+        /// <summary>
+        /// The data file behind a release note or project file address that this server gave out.
+        /// </summary>
+        private static string DataFileOf(HttpListenerRequest request, string path) => path.TrimStart('/').Replace("cloudfront.net/qikprojfiles/", "projectfiles/" + request.QueryString["c"] + "/" + request.QueryString["v"] + "/");
 
         private static bool Same(JToken value, string text) => string.Equals((string)value, text, StringComparison.OrdinalIgnoreCase);
 

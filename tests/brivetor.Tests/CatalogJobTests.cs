@@ -15,23 +15,33 @@ namespace Talvavan.BRIVETOR.Tests
         public readonly GatewayServer Gateway = new GatewayServer();
         public readonly string ComponentId = Guid.NewGuid().ToString();
         public readonly string Target;
+        public readonly string ExtractTarget;
 
         public CatalogFixture()
         {
             Target = Gateway.Data.File("installed");
+            ExtractTarget = Gateway.Data.File("extracted");
             string licensedId = Guid.NewGuid().ToString();
+            string extractId = Guid.NewGuid().ToString();
             Directory.CreateDirectory(Gateway.Data.File("files"));
             var catalog = new Catalog()
                 .AddProduct("Hello Tools", "Freemium", "hellotool", ComponentId, productId: Guid.NewGuid().ToString())
-                .AddProduct("Licensed Suite", "Licensed", "lictool", licensedId, productId: Guid.NewGuid().ToString());
-            foreach (var (id, name, version) in new[] { (ComponentId, "hellotool", "1.0.0"), (ComponentId, "hellotool", "1.1.0"), (licensedId, "lictool", "1.0.0") })
+                .AddProduct("Licensed Suite", "Licensed", "lictool", licensedId, productId: Guid.NewGuid().ToString())
+                .AddProduct("Extract Kit", "Freemium", "extkit", extractId, Constants.ExtractInstallType, Guid.NewGuid().ToString());
+            foreach (var (id, name, version) in new[] { (ComponentId, "hellotool", "1.0.0"), (ComponentId, "hellotool", "1.1.0"), (licensedId, "lictool", "1.0.0"), (extractId, "extkit", "2.0.0") })
             {
                 string file = name + "." + version + ".brivetor";
-                string package = new TestPackage(name, version, Target, Guid.Parse(id))
+                var test = new TestPackage(name, version, name == "extkit" ? ExtractTarget : Target, Guid.Parse(id));
+                test.Package.Properties.InstallType = name == "extkit" ? Constants.ExtractInstallType : "Install";
+                string package = test
                     .AddFile(Gateway.Data.File("tool-" + version + ".txt", name + " " + version), "tool.txt")
                     .Write(Gateway.Data.File(Path.Combine("files", file)));
                 catalog.AddPackage(id, version, file, new FileInfo(package).Length);
             }
+            Directory.CreateDirectory(Gateway.Data.File(Path.Combine("releasenotes", ComponentId, "1.0.0")));
+            File.WriteAllText(Gateway.Data.File(Path.Combine("releasenotes", ComponentId, "1.0.0", "notes.txt")), "what is new in 1.0.0");
+            Directory.CreateDirectory(Gateway.Data.File(Path.Combine("projectfiles", ComponentId, "1.0.0")));
+            File.WriteAllText(Gateway.Data.File(Path.Combine("projectfiles", ComponentId, "1.0.0", "hello.QIKproj")), "<project/>");
             Gateway.WriteCatalog(catalog);
             Gateway.Start();
             File.Delete(Constants.QPMCatalog);
@@ -117,6 +127,23 @@ namespace Talvavan.BRIVETOR.Tests
         }
 
         [Fact]
+        public void FetchGetsReleaseNotesAndProjectFiles()
+        {
+            var (code, output) = BrivetorRunner.Run("fetch", "hellotool", "-version", "1.0.0", "-releasenote");
+            Assert.True(code == (int)ResultCode.OK, output);
+            string notes = output.Split('\n').Single(l => l.StartsWith(Constants.releaseNoteFetcherIdentifier)).Substring(Constants.releaseNoteFetcherIdentifier.Length).Trim();
+            Assert.Equal("what is new in 1.0.0", File.ReadAllText(Directory.Exists(notes) ? Path.Combine(notes, "notes.txt") : notes));
+
+            (code, output) = BrivetorRunner.Run("fetch", "hellotool", "-version", "1.1.0", "-releasenote");
+            Assert.Equal((int)ResultCode.NotImplemented, code);
+            Assert.Contains("Releasenote is not available!", output);
+
+            (code, output) = BrivetorRunner.Run("fetch", "hellotool", "-version", "1.0.0", "-projectfile");
+            Assert.True(code == (int)ResultCode.OK, output);
+            Assert.Contains("Project file downloaded.", output);
+        }
+
+        [Fact]
         public void CleanPackagesEmptiesTheCachesAndFetchFillsThemAgain()
         {
             AssertRun(ResultCode.OK, "fetch", "hellotool");
@@ -136,6 +163,18 @@ namespace Talvavan.BRIVETOR.Tests
             AssertRun(ResultCode.OK, "cleanup");
             Assert.False(Directory.Exists(leftover));
             Assert.NotEmpty(Directory.GetFiles(Constants.BRIVETORPackageNewCache, "hellotool.1.1.0.brivetor", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void ExtractWritesAnExtractOnlyComponent()
+        {
+            AssertRun(ResultCode.OK, "extract", "extkit");
+            Assert.Equal("extkit 2.0.0", File.ReadAllText(Path.Combine(fixture.ExtractTarget, "tool.txt")));
+            Assert.True(File.Exists(Path.Combine(fixture.ExtractTarget, "Uninstall", "Uninstall.bat")));
+
+            var (code, output) = BrivetorRunner.Run("extract", "hellotool");
+            Assert.Equal((int)ResultCode.BadInput, code);
+            Assert.Contains("cannot be extracted", output);
         }
 
         [Fact]
