@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Win32;
 using Newtonsoft.Json;
 
 namespace PelsaNix
@@ -17,24 +16,13 @@ namespace PelsaNix
         /// </summary>
         public static List<Tuple<string, string>> GetInstalledComponent(string componentName)
         {
-            var versions = new List<Tuple<string, string>>();
-            foreach (string id in RegistryHelper.readKeys(RegistryHive.LocalMachine, Constants.BRIVETORRegistryComponents, RegistryView.Registry64))
-            {
-                string key = Constants.BRIVETORRegistryComponents + "\\" + id;
-                if (!string.Equals(RegistryHelper.HKLMreadValue(key, "ComponentName"), componentName, StringComparison.OrdinalIgnoreCase))
-                {
-                    continue;
-                }
-                if (RegistryHelper.HKLMreadValue(key, "MultipleInstall") == "1")
-                {
-                    versions.AddRange(ReadInstallations(key).Select(i => Tuple.Create(i.version, i.InstallLocation)));
-                }
-                else
-                {
-                    versions.Add(Tuple.Create(RegistryHelper.HKLMreadValue(key, "Version"), RegistryHelper.HKLMreadValue(key, "InstallLocation")));
-                }
-            }
-            return versions;
+            RegistryHelper.GetInstalledComponentInfo(out List<PackageInfo> components, false);
+            return components
+                .Where(c => string.Equals(c.componentName, componentName, StringComparison.OrdinalIgnoreCase))
+                .SelectMany(c => c.isMultipleInstall
+                    ? c.Installations.Select(i => Tuple.Create(i.version, i.InstallLocation))
+                    : new[] { Tuple.Create(c.Version, c.installLocation) })
+                .ToList();
         }
 
         /// <summary>
