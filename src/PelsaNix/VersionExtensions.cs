@@ -133,10 +133,11 @@ public static class VersionExtensions
 
     /// <summary>
     /// The numeric part as a System.Version, trimmed as Trim(4) trims, so that it compares
-    /// equal to a trimmed version; the tags are dropped.
+    /// equal to a trimmed version; the tags are dropped. Null gives null.
     /// </summary>
     public static System.Version ToSystemVersion(this SemVersion v)
     {
+        if (v == null) return null;
         SemVersion.ToVersion(v.ToString(), out var version);
         return version?.Trim(4);
     }

@@ -186,6 +186,19 @@ namespace Talvavan.BRIVETOR.Tests
         }
 
         [Fact]
+        public void VersionOrBranchTheCatalogLacksIsReported()
+        {
+            var (code, output) = BrivetorRunner.Run("install", "hellotool", "-version", "9.9.9", "-silent");
+            Assert.Equal((int)ResultCode.WrongVersion, code);
+            Assert.Contains("No package found for component hellotool v9.9.9", output);
+            Assert.False(Directory.Exists(fixture.Target));
+
+            (code, output) = BrivetorRunner.Run("install", "hellotool", "-branch", "Beta", "-silent");
+            Assert.Equal((int)ResultCode.WrongVersion, code);
+            Assert.Contains("on branch Beta", output);
+        }
+
+        [Fact]
         public void UnknownNameIsReported()
         {
             var (code, output) = BrivetorRunner.Run("install", "nosuch");

@@ -375,8 +375,6 @@ namespace Talvavan.BRIVETOR
 
             SemVersion resSemVersion;
             var resPackage = catalog.SelectComponent(component, requestedVersion, requestedBranch, out resSemVersion);
-            // This is dereferenced before the null check, so it assumes SelectComponent sets
-            // resSemVersion on success.
             Version resVersion = resSemVersion.ToSystemVersion();
 
             if (resVersion == null)
