@@ -105,7 +105,7 @@ namespace Talvavan.BRIVETOR.Tests
             BrivetorRunner.Run("login", "user1", "secret");
             (code, output) = BrivetorRunner.Run("upload", "-telematics");
             Assert.True(code == (int)ResultCode.OK, output);
-            var uploaded = Directory.GetFiles(fixture.Gateway.Data.File("uploads"), "*", SearchOption.AllDirectories).Select(Path.GetFileName).ToList();
+            var uploaded = Directory.GetFiles(fixture.Gateway.Data.File(Path.Combine("uploads", Constants.QPMProductID))).Select(Path.GetFileName).ToList();
             Assert.Equal(2, uploaded.Count);
             Assert.Contains(uploaded, f => f.EndsWith("_events-1.json.gz"));
             Assert.Contains(uploaded, f => f.EndsWith("_events-2.json.gz"));

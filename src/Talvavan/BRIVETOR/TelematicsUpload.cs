@@ -43,7 +43,7 @@ namespace Talvavan.BRIVETOR
 
         static string GetProductIdFromPath(string tId)
         {
-            string[] subs = tId.Split('\\');
+            string[] subs = tId.Split('\\', Path.DirectorySeparatorChar);
             string productId = "Unknown";
             for (int i = 1; i < subs.Length; ++i)
             {
