@@ -47,7 +47,7 @@ namespace PelsaNix
                         this.Columns.Add(colName, type);
                     }
 
-                    if (valueAsLower == "true")
+                    if (valueAsLower == "true" && this.Columns[colName].DataType == typeof(bool))
                     {
                         row[colName] = true;
                     }

@@ -57,6 +57,7 @@ namespace PelsaNix
         
         [RefreshProperties(RefreshProperties.All)]
         [Browsable(false)]
+        [ReadOnly(false)]
         public TargetOS TargetOS
         {
             get
@@ -102,6 +103,7 @@ namespace PelsaNix
         [DefaultValue("x86")]
         [TypeConverter(typeof(ArchTypeConverter))]
         [RefreshProperties(RefreshProperties.All)]
+        [ReadOnly(false)]
         public string ArchType { get { return _ArchType; } set {  _ArchType = value; } }
         private string _ArchType;
 
@@ -122,14 +124,19 @@ namespace PelsaNix
         [ReadOnly(false)]
         public string Version { get; set; }
 
+        [ReadOnly(false)]
         public UpdateLevel UpdateLevel { get; set; }
 
+        [ReadOnly(false)]
         public UpdateSchedule UpdateSchedule { get; set; }
 
+        [ReadOnly(false)]
         public DateTime UpdateDeadline { get; set; }
 
+        [ReadOnly(false)]
         public int NotificationDuration { get; set; }
 
+        [ReadOnly(false)]
         public bool UpdateOfflineOnly { get; set; }
 
         [RefreshProperties(RefreshProperties.All)]

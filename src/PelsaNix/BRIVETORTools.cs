@@ -195,8 +195,8 @@ namespace PelsaNix
         {
             this.RSAKey = RSAKey;
             this.Compression = compression;
-            this.Encryption = RSAKey == null ? EncryptMethod.None : EncryptMethod.AES256RSA;
             this.setAESKey(AESKey);
+            this.Encryption = RSAKey == null ? EncryptMethod.None : EncryptMethod.AES256RSA;
         }
 
         public void setAESKey(Aes aes = null)

@@ -91,7 +91,7 @@ namespace PelsaNix
                 {
                     QLogger.LogError($"Couldnot create Manifest File. {manifestXMLobj==null}  {manifestXMLobj?.project.Count}");
                     manifestXMLobj = null;//reset back to null
-                    return new Tuple<ResultCode, manifest>(ResultCode.OK, manifestXMLobj);
+                    return new Tuple<ResultCode, manifest>(ResultCode.Error, manifestXMLobj);
                 }
 
 
@@ -148,7 +148,7 @@ namespace PelsaNix
             try
             {
 
-                using (FileStream fStream = new FileStream(filepath, FileMode.Open))
+                using (FileStream fStream = new FileStream(filepath, FileMode.Open, FileAccess.Read))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(manifest));
                     ManifestXMLobj = (manifest)serializer.Deserialize(fStream);

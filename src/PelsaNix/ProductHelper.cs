@@ -89,10 +89,9 @@ namespace PelsaNix
                 try
                 {
                     QCCReader qccReader = new QCCReader(brivetorFile, qccparams);
-                    // An invalid file ends the whole scan with break rather than skipping just
-                    // that file, so any later files are never read.
+                    // An invalid file is skipped; the later files are still read.
                     if (!qccReader.isQCCValid)
-                        break;
+                        continue;
 
 
                     PackageInfo packageInfo = new PackageInfo();
@@ -117,9 +116,8 @@ namespace PelsaNix
                 catch (Exception ex)
                 {
                     QLogger.LogError($"Issue reading BRIVETOR file {brivetorFile}: {ex.Message}");
-                    // Any read error also stops the scan, so only the packages found before the
-                    // failing file are returned.
-                    break;
+                    // A read error skips only the failing file.
+                    continue;
                 }
             }
 

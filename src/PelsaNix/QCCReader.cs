@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
@@ -42,7 +43,7 @@ namespace PelsaNix
                 SfxFooter footer = Sfx.readFooter(path);
                 if(footer.isValid)
                 {
-                    Initialize(new FileSubStream(path, footer.PayloadOffset, footer.PayloadLength), null);
+                    Initialize(new FileSubStream(path, footer.PayloadOffset, footer.PayloadLength), QCCParams);
                     return;
                 }
             }
@@ -351,10 +352,36 @@ namespace PelsaNix
                 {
                     BinaryFormatter formatter = new BinaryFormatter();
                     formatter.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
+                    formatter.Binder = new ObjectTypeBinder(typeof(T));
                     readObject = (T)formatter.Deserialize(memStream);
                 }
 
                 return readObject;
+            }
+        }
+
+        /// <summary>
+        /// Lets the binary formatter make only the object's own types, this program's, and the
+        /// public types of System and its generic collections, so a package names no other type.
+        /// </summary>
+        private class ObjectTypeBinder : SerializationBinder
+        {
+            private readonly Type objectType;
+
+            public ObjectTypeBinder(Type objectType)
+            {
+                this.objectType = objectType;
+            }
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !(type == objectType || type.Assembly == typeof(QCCReader).Assembly || type.Assembly == typeof(object).Assembly
+                    && type.IsPublic && !typeof(Delegate).IsAssignableFrom(type) && (type.Namespace == "System" || type.Namespace == "System.Collections.Generic")))
+                {
+                    throw new SerializationException("The package holds a type that is not read: " + typeName);
+                }
+                return type;
             }
         }
 

@@ -257,6 +257,7 @@ namespace PelsaNix
             {
                 QLogger.Log(ex, QLogOptions.SupressConsole);
                 QLogger.LogError(ex.Message, "Exception while creating the Package");
+                return false;
             }
             finally
             {

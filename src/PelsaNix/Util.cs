@@ -1408,6 +1408,11 @@ namespace PelsaNix
                         }
                     }
                 }
+                if (FailedToWrite == true)
+                {
+                    File.Delete(temporaryFileName);
+                    return false;
+                }
                 if (File.Exists(sourceFile))
                 {
                     File.Delete(sourceFile);
@@ -1416,10 +1421,6 @@ namespace PelsaNix
                 {
                     File.Move(temporaryFileName, sourceFile);
                     File.Delete(temporaryFileName);
-                }
-                if (FailedToWrite == true)
-                {
-                    return false;
                 }
             }
             catch (Exception ex)

@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using PelsaNix;
 using Xunit;
@@ -66,6 +67,37 @@ namespace Talvavan.BRIVETOR.Tests
                 {
                     PackageLoader.ResetPackage();
                 }
+            }
+        }
+    
+        [Fact]
+        public void SelfExtractingPackageIsReadWithTheCallersKey()
+        {
+            using (var temp = new TempFolder())
+            {
+                var parameters = new QCCParameters(false);
+                string package = temp.File("keyed.brivetor");
+                using (var writer = new QCCWriter(package, parameters))
+                {
+                    Assert.True(writer.WriteObject("keyed text"));
+                }
+                string sfx = temp.File("keyed.exe");
+                Sfx.CreateSfx(temp.File("extractor.bin", "extractor"), package, sfx, null, null);
+
+                using (var reader = new QCCReader(sfx, parameters))
+                {
+                    Assert.Equal("keyed text", reader.ReadObject<string>());
+                }
+            }
+        }
+
+        [Fact]
+        public void BlockThatCannotBeWrittenIsReported()
+        {
+            using (var unsized = new GZipStream(new MemoryStream(), CompressionMode.Decompress))
+            using (var writer = new QCCWriter(new MemoryStream()))
+            {
+                Assert.False(writer.WriteStream(unsized));
             }
         }
     }
