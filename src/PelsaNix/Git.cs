@@ -115,7 +115,16 @@ namespace PelsaNix
                 string cmd = "git clone " + bare + " " + branchName + " --single-branch " + gitCredentials + " " + submodule;
 
                 string output; // we do not interpret, but trace it for now
-                return GitShellWrapper(cmd, out output);
+                ResultCode result = GitShellWrapper(cmd, out output);
+                if (result == ResultCode.OK && gitCredentials != gitUrl)
+                {
+                    // The clone's origin is set back to the URL without the user name and token, so
+                    // its configuration does not keep them. Git names the folder after the URL.
+                    string cloneFolder = gitUrl.TrimEnd('/').Substring(gitUrl.TrimEnd('/').LastIndexOf('/') + 1);
+                    cloneFolder = (cloneFolder.EndsWith(".git") ? cloneFolder.Substring(0, cloneFolder.Length - 4) : cloneFolder) + (bareClone ? ".git" : "");
+                    result = GitShellWrapper("git -C \"" + cloneFolder + "\" remote set-url origin " + gitUrl, out output);
+                }
+                return result;
             }
             catch (Exception e)
             {
@@ -387,14 +396,17 @@ namespace PelsaNix
                     DataReceivedEventHandler datahandler = (sender, e) => {
                         try
                         {
-                            if (e.Data == null)
-                                EOF++;
-                            else
+                            lock (outputBuilder)
                             {
-                                outputBuilder.AppendLine(e.Data);
-                                if (stdoutCallback != null)
+                                if (e.Data == null)
+                                    EOF++;
+                                else
                                 {
-                                    stdoutCallback(e.Data);
+                                    outputBuilder.AppendLine(e.Data);
+                                    if (stdoutCallback != null)
+                                    {
+                                        stdoutCallback(e.Data);
+                                    }
                                 }
                             }
                         }
@@ -412,6 +424,10 @@ namespace PelsaNix
 
                         // wait for the command to complete
                         processExited = p.WaitForExit(timeout);
+                        if (processExited)
+                        {
+                            p.WaitForExit(); // lets the asynchronous reads reach the end of the output
+                        }
 
                         p.CancelOutputRead();
                         p.CancelErrorRead();

@@ -262,9 +262,11 @@ namespace PelsaNix
                 ProductIconsDict.TryGetValue(productId, out result);
                 // The file is read fully into memory so that no handle stays open on the cached
                 // icon file.
+                // The bitmap is copied from the decoded image, so it does not need the stream.
                 using (MemoryStream ms = new MemoryStream(File.ReadAllBytes(GetFileNameWithPathForProduct(result.Item1))))
+                using (Image image = Image.FromStream(ms))
                 {
-                    return (Bitmap)Image.FromStream(ms);
+                    return new Bitmap(image);
                 }
             }
             else
@@ -581,7 +583,7 @@ namespace PelsaNix
                     return false;
                 }
             }
-            return true;
+            return response != null && response.success;
         }
 
         /// <summary>
@@ -620,7 +622,7 @@ namespace PelsaNix
                     return false;
                 }
             }
-            return true;
+            return response != null && response.success;
         }
 
         /// <summary>

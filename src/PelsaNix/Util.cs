@@ -1026,9 +1026,7 @@ namespace PelsaNix
                     string executionFile = @"net462.exe";
                     executionFilePath = Path.Combine(CreateDownloadFolder(), executionFile);
 
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls |
-                                                           SecurityProtocolType.Tls11 |
-                                                           SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                     webClient.DownloadFile(url, executionFilePath);
                     if (System.IO.File.Exists(executionFilePath))
@@ -1215,9 +1213,7 @@ namespace PelsaNix
                 {
                     string executionFile = @"VCRedis.exe";
                     executionFilePath = Path.Combine(CreateDownloadFolder(), executionFile);
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls |
-                                                           SecurityProtocolType.Tls11 |
-                                                           SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                     webClient.DownloadFile(url, executionFilePath);
                     if (System.IO.File.Exists(executionFilePath))
                     {

@@ -8,7 +8,8 @@ namespace Talvavan.BRIVETOR.Tests
 {
     /// <summary>
     /// The gateway stand-in serving a Freemium product whose component has versions 1.0.0 and
-    /// 1.1.0, and a licensed product; brivetor signed in.
+    /// 1.1.0, in packages that also hold another component, and a licensed product; brivetor
+    /// signed in.
     /// </summary>
     public sealed class CatalogFixture : IDisposable
     {
@@ -36,7 +37,8 @@ namespace Talvavan.BRIVETOR.Tests
                 string package = test
                     .AddFile(Gateway.Data.File("tool-" + version + ".txt", name + " " + version), "tool.txt")
                     .Write(Gateway.Data.File(Path.Combine("files", file)));
-                catalog.AddPackage(id, version, file, new FileInfo(package).Length);
+                // The hellotool packages also hold another component: 1.0.0 beside 1.0.0, 2.0.0 beside 1.1.0.
+                catalog.AddPackage(id, version, file, new FileInfo(package).Length, name != "hellotool" ? null : version == "1.0.0" ? "1.0.0" : "2.0.0");
             }
             Directory.CreateDirectory(Gateway.Data.File(Path.Combine("releasenotes", ComponentId, "1.0.0")));
             File.WriteAllText(Gateway.Data.File(Path.Combine("releasenotes", ComponentId, "1.0.0", "notes.txt")), "what is new in 1.0.0");

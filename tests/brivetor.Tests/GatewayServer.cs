@@ -80,22 +80,31 @@ namespace Talvavan.BRIVETOR.Tests
             return this;
         }
 
-        public Catalog AddPackage(string componentId, string version, string fileName, long fileSize)
+        /// <summary>
+        /// A package of the component; with otherVersion it lists first another component of that
+        /// version, whose file the server lacks.
+        /// </summary>
+        public Catalog AddPackage(string componentId, string version, string fileName, long fileSize, string otherVersion = null)
         {
             string token = "t-" + componentId + "-" + version;
+            var entries = new List<object>
+            {
+                new
+                {
+                    componentId, componentType = "Core", version, updateLevel = "NORMAL", updateSchedule = "Anytime",
+                    fileTokens = new[] { token },
+                    files = new[] { new { tokenId = token, filename = fileName, filesize = fileSize } }
+                }
+            };
+            if (otherVersion != null)
+            {
+                entries.Insert(0, new { componentId = "other-" + componentId, componentType = "Library", version = otherVersion, fileTokens = new[] { "t-other" } });
+            }
             packages.Add(new
             {
                 id = "pkg-" + componentId + "-" + version, version, targetOS = "Linux", targetArch = "any", releaseBranch = "Production",
                 productId = "p-" + componentId, filename = fileName, installType = "Install",
-                componentsV2 = new[]
-                {
-                    new
-                    {
-                        componentId, componentType = "Core", version, updateLevel = "NORMAL", updateSchedule = "Anytime",
-                        fileTokens = new[] { token },
-                        files = new[] { new { tokenId = token, filename = fileName, filesize = fileSize } }
-                    }
-                }
+                componentsV2 = entries
             });
             return this;
         }

@@ -136,16 +136,15 @@ namespace PelsaNix.RestClient
             List<Package> allPackageForComponent = GetAllPackagesForComponent(id);
             foreach (Package package in allPackageForComponent)
             {
-                // Compares every component in the package, not only the one with the requested id.
-                // A package is matched when any of its components has a version equal to the
-                // requested one.
+                // A package is matched when its component with the requested id has a version equal
+                // to the requested one.
                 for (int i = 0; i < package.componentsV2.Count; i++)
                 {
                     var currentVersion = version;
                     SemVersion component_version = new SemVersion(package.componentsV2[i].version);
                     // FullCompareTo is used for an exact match on the whole version. An unparsable
                     // version string throws out of this method.
-                    if (component_version.FullCompareTo(new SemVersion(currentVersion)) == 0)
+                    if (package.componentsV2[i].componentId == id && component_version.FullCompareTo(new SemVersion(currentVersion)) == 0)
                     {
                         // "OSX" is reported as "macOS". Every other target OS is returned
                         // unchanged.
@@ -901,15 +900,13 @@ namespace PelsaNix.RestClient
             {
                 case State.latestVersionSelected:
                         Package latestPackage = this.GetLatestPackageForComponent(component.id);
-                        // Picks the package's highest component version, which may belong to a
-                        // different component than the one asked for when the package holds
-                        // several.
-                        target = latestPackage?.componentsV2.OrderByDescending(c => new SemVersion(c.version).FullVersion()).FirstOrDefault();
+                        // Picks the highest version of the requested component in the package.
+                        target = latestPackage?.componentsV2.Where(c => c.componentId == component.id).OrderByDescending(c => new SemVersion(c.version).FullVersion()).FirstOrDefault();
                     break;
 
                 case State.latestBranchSelected:
                         Package latestPackageForBranch = this.GetLatestPackageForComponent(component.id, requestedBranch);
-                        target = latestPackageForBranch?.componentsV2.OrderByDescending(c => new SemVersion(c.version).FullVersion()).FirstOrDefault();
+                        target = latestPackageForBranch?.componentsV2.Where(c => c.componentId == component.id).OrderByDescending(c => new SemVersion(c.version).FullVersion()).FirstOrDefault();
                     break;
 
                 case State.specificVersionSelected:
@@ -922,7 +919,7 @@ namespace PelsaNix.RestClient
                         Package versionPackageId = this.GetPackageForComponentVersion(component.id, requestedVersion);
 
                         // Fetching the package with the 'componentID'
-                        target = versionPackageId?.componentsV2.Where(c => (new SemVersion(c.version)).Equals(tempVersion)).FirstOrDefault();
+                        target = versionPackageId?.componentsV2.Where(c => c.componentId == component.id && (new SemVersion(c.version)).Equals(tempVersion)).FirstOrDefault();
                     break;
 
                 case State.specificVersionBranchSelected:
@@ -932,7 +929,7 @@ namespace PelsaNix.RestClient
                         Package packageId = this.GetPackageForComponentVersion(component.id, requestedVersion, requestedBranch);
 
                         // Fetching the package with the 'componentID'
-                        target = packageId?.componentsV2.Where(c => (new SemVersion(c.version)).Equals(tempVersion2)).FirstOrDefault();
+                        target = packageId?.componentsV2.Where(c => c.componentId == component.id && (new SemVersion(c.version)).Equals(tempVersion2)).FirstOrDefault();
                     break;
 
                 default:

@@ -170,6 +170,7 @@ namespace PelsaNix.RestClient
 
                     if (!validationResp.IsSuccessStatusCode)
                     {
+                        isLoggedIn = false;
                         if (validationResp.IsServiceUnavailable)
                         {
                             QLogger.Log("Lime Server is down. Try again after some time.");
@@ -1523,7 +1524,7 @@ namespace PelsaNix.RestClient
                 // default.
                 var DataRequest = JsonConvert.SerializeObject(req, new JsonSerializerSettings
                 {
-                    DateFormatString = "yyyy-MM-dd hh:mm:ss"
+                    DateFormatString = "yyyy-MM-dd HH:mm:ss"
                 });
 
                 string command = "components/" + req.componentId + "/files/" + req.filename + "/public";
@@ -1599,7 +1600,7 @@ namespace PelsaNix.RestClient
             {
                 var httpClient = new HttpClient();
                 httpClient.BaseAddress = new Uri("https://artifactory.example");
-                httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer <ARTIFACTORY_PUBLISH_TOKEN>");
+                httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + System.Configuration.ConfigurationManager.AppSettings["ArtifactoryPublishToken"]);
 
                 var artifactoryTokenRequest = new ArtifactoryTokenRequest(3600);
                 var content = new StringContent(JsonConvert.SerializeObject(artifactoryTokenRequest), Encoding.UTF8, "application/json");
@@ -1674,7 +1675,7 @@ namespace PelsaNix.RestClient
             {
                 var dataRequest = JsonConvert.SerializeObject(req, new JsonSerializerSettings
                 {
-                    DateFormatString = "yyyy-MM-dd hh:mm:ss"
+                    DateFormatString = "yyyy-MM-dd HH:mm:ss"
                 });
                 string command = "components/brivetorProjFile/uploadUrl";
 
@@ -1810,7 +1811,7 @@ namespace PelsaNix.RestClient
 
                 var DataRequest = JsonConvert.SerializeObject(req, new JsonSerializerSettings
                 {
-                    DateFormatString = "yyyy-MM-dd hh:mm:ss"
+                    DateFormatString = "yyyy-MM-dd HH:mm:ss"
                 });
                 SessionResponse response = await sessionMgr.SendPostReq(command, DataRequest);
                 if (response.IsSuccessStatusCode)
@@ -1867,7 +1868,7 @@ namespace PelsaNix.RestClient
 
                 var DataRequest = JsonConvert.SerializeObject(req, new JsonSerializerSettings
                 {
-                    DateFormatString = "yyyy-MM-dd hh:mm:ss"
+                    DateFormatString = "yyyy-MM-dd HH:mm:ss"
                 });
                 SessionResponse response = await SendPutRequest(baseUrl, DataRequest);
                 if (response.IsSuccessStatusCode)
@@ -1997,7 +1998,7 @@ namespace PelsaNix.RestClient
                     LimeReturnCodes rc = ChipsetCatalogApi.WriteCatalogToFile(JsonConvert.SerializeObject(respDataStructured));
                     if (rc != LimeReturnCodes.LIME_SUCCESS)
                     {
-                        PrintServerError("WriteChipsetEntitlementsToFile", rc, "response.respStr");
+                        PrintServerError("WriteChipsetEntitlementsToFile", rc, null);
                         return false;
                     }
                     return true;
@@ -2343,7 +2344,7 @@ namespace PelsaNix.RestClient
             {
                 var DataRequest = JsonConvert.SerializeObject(publishManifestFile, new JsonSerializerSettings
                 {
-                    DateFormatString = "yyyy-MM-dd hh:mm:ss"
+                    DateFormatString = "yyyy-MM-dd HH:mm:ss"
                 });
 
                 string command = "clo/manifest/uploadUrl";
@@ -2372,7 +2373,7 @@ namespace PelsaNix.RestClient
             {
                 var DataRequest = JsonConvert.SerializeObject(publishReleaseNote, new JsonSerializerSettings
                 {
-                    DateFormatString = "yyyy-MM-dd hh:mm:ss"
+                    DateFormatString = "yyyy-MM-dd HH:mm:ss"
                 });
 
                 string command = "clo/releasenote/uploadUrl";
@@ -2402,7 +2403,7 @@ namespace PelsaNix.RestClient
 
                 var DataRequest = JsonConvert.SerializeObject(req, new JsonSerializerSettings
                 {
-                    DateFormatString = "yyyy-MM-dd hh:mm:ss"
+                    DateFormatString = "yyyy-MM-dd HH:mm:ss"
                 });
 
                 SessionResponse response = await sessionMgr.SendPostReq(baseUrl, DataRequest);

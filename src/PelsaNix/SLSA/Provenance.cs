@@ -127,6 +127,10 @@ namespace PelsaNix.SLSA
         public static void PublishProvenance(string filePath, Session currentSession)
         {
             var statement = GenerateStatement(filePath);
+            if (statement == null)
+            {
+                return;
+            }
             string jsonInput = JsonConvert.SerializeObject(statement);
             // Blocks on the send through Task.Run, so the calling thread waits until the request
             // completes.

@@ -90,7 +90,7 @@ namespace SessionMgmt.LIME
         {
             httpHandler = new HttpClientHandler();
             mHttpClient = new HttpClient(httpHandler);
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             mHttpClient.BaseAddress = new Uri(ENDPOINT_URL);
         }
 

@@ -54,7 +54,7 @@ namespace Talvavan.BRIVETOR
 
                 var package = catalogComponent == null ? null : catalog.GetLatestPackageForComponent(catalogComponent.id);
 
-                var theComponent = package?.componentsV2.OrderByDescending(c => new Version(c.version).FullVersion()).FirstOrDefault();
+                var theComponent = package?.componentsV2.Where(c => c.componentId == catalogComponent.id).OrderByDescending(c => new Version(c.version).FullVersion()).FirstOrDefault();
 
                 if (theComponent != null)
                 {

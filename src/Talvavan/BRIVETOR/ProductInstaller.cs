@@ -44,9 +44,9 @@ namespace Talvavan.BRIVETOR
 
                 Package package = (catalogComponentGUID == null) ? null : catalog.GetLatestPackageForComponent(catalogComponentGUID.id);
 
-                // Picks the highest version among the latest package's components. Versions are
+                // Picks the highest version of this component in the latest package. Versions are
                 // compared through SemVersion.FullVersion, not as strings.
-                PackageComponent newComponent = package?.componentsV2.Select(c => c).OrderByDescending(c => new SemVersion(c.version).FullVersion()).FirstOrDefault();
+                PackageComponent newComponent = package?.componentsV2.Where(c => c.componentId == catalogComponentGUID.id).OrderByDescending(c => new SemVersion(c.version).FullVersion()).FirstOrDefault();
 
                 if (newComponent != null)
                 {
