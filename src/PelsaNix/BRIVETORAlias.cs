@@ -76,13 +76,14 @@ namespace PelsaNix
         }
         /// <summary>
         /// Null or empty input yields the placeholder, which defaults to an empty string. Newlines
-        /// become underscores so a value cannot split a path or command across lines.
+        /// become underscores so a value cannot split a path or command across lines, and a $ is
+        /// doubled so that the regular expression replacement writes it as it is.
         /// </summary>
         private static String sanitize(String str, String placeholder = "")
         {
             if (String.IsNullOrEmpty(str)) { return placeholder; }
 
-            return str.Replace('\n', '_').Trim();
+            return str.Replace('\n', '_').Trim().Replace("$", "$$");
         }
         /// <summary>
         /// Works out the install folder for one file set. Returns null when the set is null.
@@ -316,8 +317,8 @@ namespace PelsaNix
                     {
                         DataTable dataTable = new DataTable();
                         // DataTable.Compute evaluates the joined text "value operator expected" as
-                        // a data-column expression.
-                        res = Convert.ToBoolean(dataTable.Compute(value + operatorUsed + envVarValue, ""));
+                        // a data-column expression, where text that is no number is a quoted string.
+                        res = Convert.ToBoolean(dataTable.Compute(ExpressionValue(value) + operatorUsed + ExpressionValue(envVarValue.Trim()), ""));
                     }
                 }
             }
@@ -331,6 +332,9 @@ namespace PelsaNix
             }
             return res;
         }
+        private static string ExpressionValue(string text) =>
+            double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _) ? text : "'" + text.Replace("'", "''") + "'";
+
         private static void GetExpresstionMatch(String condition, string pattern, out string envVar, out string operatorUsed, out string envVarValue)
         {
             envVar = String.Empty;

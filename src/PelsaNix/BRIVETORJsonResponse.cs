@@ -16,6 +16,7 @@ namespace PelsaNix
             returnMessage = retCode.ToString();
             this.logPath = logPath;
             this.returnInfo = info;
+            info["messages"].AddRange(consoleOutput);
         }
     }
 
@@ -72,6 +73,7 @@ namespace PelsaNix
             catch (Exception ex)
             {
                 QLogger.LogException(ex);
+                AddresultInfoMessage("\n"+exitCode.ToString());
             }
         }
 

@@ -164,13 +164,13 @@ namespace PelsaNix
                                 if (temp.ToLower() == value.ToLower())
                                     count++;
                             }
-                            if (count == 0)
+                            if (count == 0 || !shortExpand.Any(v => v.Trim() == "%" + Name + "%"))
                                 result += value + separator;
                         }
                     }
 
-                    // Without a self-reference the existing value is replaced by the new entries,
-                    // not merged. If nothing is left, the variable stays unchanged.
+                    // Without a self-reference the existing value is replaced by all the new
+                    // entries, not merged. If nothing is left, the variable stays unchanged.
                     if (!string.IsNullOrEmpty(result))
                     {
                         result = result.TrimEnd(separator);
@@ -240,9 +240,8 @@ namespace PelsaNix
                 RegistryKey localKey = RegistryKey.OpenBaseKey(AllUsers ? RegistryHive.LocalMachine : RegistryHive.CurrentUser, RegistryView.Registry64);
                 QLogger.LogDebug("Removing ENV var: {0} = {1}", Name, Value);
                 RegistryKey EnvKey = localKey.CreateSubKey(AllUsers ? HKLMEnv : HKCUEnv);
-                // This read expands %VAR% references, unlike the other reads, so the value written
-                // back loses them.
-                string existingValue = (string)EnvKey.GetValue(Name, null);
+                // Read raw so existing %VAR% references survive the rewrite.
+                string existingValue = (string)EnvKey.GetValue(Name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 string result = existingValue;
                 // The trailing ';' lets each entry be removed by replacing "entry;" with "".
                 result = (result ?? string.Empty).Trim(separator) + separator;
@@ -250,8 +249,8 @@ namespace PelsaNix
                 if (existingValue != null)
                 {
                     string[] shortExpand = Value.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries);
-                    // A single entry in Value deletes the whole variable, whatever that entry is.
-                    if (shortExpand.Count() == 1)
+                    // A single entry that is the whole value deletes the variable.
+                    if (shortExpand.Count() == 1 && existingValue.Trim(separator).Trim().ToLower() == shortExpand[0].Trim().ToLower())
                     {
                         EnvKey.DeleteValue(Name, false);
                         return true;
@@ -267,14 +266,15 @@ namespace PelsaNix
                                 string[] existingValues = existingValue.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries);
                                 foreach (string temp in existingValues)
                                 {
+                                    // Whole entries are removed, as they are written.
                                     if (temp.ToLower() == value.ToLower())
-                                        result = result.Replace(value + separator, "");
+                                        result = (separator + result).Replace(separator + temp + separator, separator.ToString()).Substring(1);
                                 }
                             }
                         }
                     }
 
-                    // result always ends in ';' here, so the delete branch below is never reached.
+                    // With every entry removed nothing is left, and the variable is deleted.
                     if (!string.IsNullOrEmpty(result))
                     {
                         result = result.TrimEnd(separator);
@@ -516,8 +516,9 @@ namespace PelsaNix
                                     && (exactMatch || !matches))
                                 {
                                     newPath += string.Format("{0}{1}", separatedPath.Trim().TrimEnd('\\'), separator);
-                                    // Set for every kept entry, not for removals, so the value is
-                                    // rewritten whenever any entry remains.
+                                }
+                                else
+                                {
                                     pathRemoved = true;
                                 }
                             }

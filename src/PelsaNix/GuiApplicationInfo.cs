@@ -31,7 +31,7 @@ namespace PelsaNix
                 if (isInstalled)
                     return InstalledVersion;
 
-                return AvailableVersions?.OrderBy(v => v.version).Last();
+                return AvailableVersions?.OrderBy(v => v.version).LastOrDefault();
             }
         }
 

@@ -386,7 +386,7 @@ namespace PelsaNix
         }
 
         /// <summary>
-        /// True if any product under Products or Dependencies has a DisplayName that starts with
+        /// True if any product under Products or Dependencies has a name that starts with
         /// appName, ignoring case. Registry errors give false.
         /// </summary>
         public static bool isProductInstalled(string appName)
@@ -405,8 +405,9 @@ namespace PelsaNix
                     {
                         using (RegistryKey subkey = key.OpenSubKey(keyName))
                         {
-                            string installedAppName = subkey.GetValue("DisplayName") as string;
-                            // Subkeys without a string DisplayName are skipped.
+                            // Installer\Products keeps the name as ProductName.
+                            string installedAppName = (subkey.GetValue("DisplayName") ?? subkey.GetValue("ProductName")) as string;
+                            // Subkeys without a string name are skipped.
                             if (installedAppName != null && installedAppName.StartsWith(appname, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 return true;
@@ -488,6 +489,14 @@ namespace PelsaNix
                     if (releaseKey == 0)
                     {
                         return false;
+                    }
+                    else if (releaseKey >= 533320)
+                    {
+                        version = new Version(4, 8, 1, 0);
+                    }
+                    else if (releaseKey >= 528040)
+                    {
+                        version = new Version(4, 8, 0, 0);
                     }
                     else if (releaseKey >= 461808)
                     {

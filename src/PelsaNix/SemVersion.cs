@@ -335,8 +335,7 @@ namespace PelsaNix
             semversion = null;
             try
             {
-                // The isStrict argument is not passed on. This call always uses the lenient parse.
-                semversion = SemVersion.Parse(input, false); // always lenient!
+                semversion = SemVersion.Parse(input, isStrict);
                 return true;
             }
             catch
@@ -745,9 +744,9 @@ namespace PelsaNix
 
             if (!IsEmptyCompare(curr_prerelease, val_prerelease, out int res))
             {
-                // Lexicographic comparison is always requested here, so tags rank alphabetically
-                // ignoring case, for example "alpha" < "beta" < "rc".
-                res = this.CompareComponents(curr_prerelease, val_prerelease,true );
+                // Unless lexicographic comparison is requested, listed tags rank by the precedence
+                // list and others alphabetically ignoring case.
+                res = this.CompareComponents(curr_prerelease, val_prerelease, comparePrereleaseLexically);
             }
 
             // The result is folded to -1, 0 or 1, so callers only ever see those three values.
@@ -903,15 +902,13 @@ namespace PelsaNix
         }
 
         /// <summary>
-        /// Custom implementation of GetHashCode to include all fields
-        /// in the hashing. Further , it will compute the hashcode of the 
-        /// object's variable length String representation.
+        /// Custom implementation of GetHashCode from the numeric fields, without leading zeros,
+        /// since versions that compare equal may differ in the case of their tags.
         /// </summary>
         /// <returns>Hashcode of the object</returns>
         public override int GetHashCode()
         {
-            // The hash is taken from the ToString text, which covers every field.
-            return this.ToString().GetHashCode();
+            return (Major?.TrimStart('0') + "." + Minor?.TrimStart('0') + "." + Patch?.TrimStart('0') + "." + Spin?.TrimStart('0')).GetHashCode();
         }
 
         #endregion

@@ -201,7 +201,7 @@ namespace PelsaNix
 
             int matchLen = 0;
 
-            for (int i = 0; i < data.Length - searchBytes.Length; ++i)
+            for (int i = 0; i < data.Length; ++i)
             {
                 if (data[i] == searchBytes[matchLen])
                 {
@@ -209,15 +209,19 @@ namespace PelsaNix
                     if (matchLen == searchBytes.Length)
                     {
                         // Found
-                        for (int j = 0; j < replaceBytes.Length; ++j)
+                        for (int j = 0; j < searchBytes.Length; ++j)
                         {
-                            data[i - searchBytes.Length + j + 1] = replaceBytes[j];
+                            data[i - searchBytes.Length + j + 1] = j < replaceBytes.Length ? replaceBytes[j] : (byte)0;
                         }
                         return true;
                     }
                 }
                 else
+                {
+                    // The search starts again one byte after the start of the partial match.
+                    i -= matchLen;
                     matchLen = 0;
+                }
             }
             return false;
         }
@@ -384,7 +388,8 @@ namespace PelsaNix
 
             var dir = Path.GetDirectoryName(fromPath);
             var relPath = "";
-            while (!String.IsNullOrEmpty(dir) && !workingDir.StartsWith(dir))
+            // dir is an ancestor only where a separator follows it in workingDir.
+            while (!String.IsNullOrEmpty(dir) && !(workingDir.Replace('\\', '/') + "/").StartsWith(dir.TrimEnd('/', '\\').Replace('\\', '/') + "/"))
             {
                 relPath += "../";
                 dir = Path.GetDirectoryName(dir);
@@ -454,7 +459,7 @@ namespace PelsaNix
                 using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
                                                  RegistryView.Registry64))
                 {
-                    using (RegistryKey key = baseKey.OpenSubKey(path, true))
+                    using (RegistryKey key = baseKey.OpenSubKey(path))
                     {
                         if (key != null)
                         {
@@ -549,7 +554,7 @@ namespace PelsaNix
                     var fvi = FileVersionInfo.GetVersionInfo(test);
                     if (fvi?.FileVersion != null)
                     {
-                        var v = VersionExtensions.FullVersion(new Version(fvi?.FileVersion));
+                        var v = new Version(fvi.FileMajorPart, fvi.FileMinorPart, fvi.FileBuildPart, fvi.FilePrivatePart);
                         if ((useFileVersion && v > version) || (!useFileVersion && (lastModified == DateTime.MinValue || info.LastWriteTime > lastModified)))
                         {
                             lastModified = info.LastWriteTime;
@@ -746,8 +751,7 @@ namespace PelsaNix
         {
             if (!row.Table.Columns.Contains(columnName))
                 return defaultValue;
-            bool.TryParse(row[columnName]?.ToString(), out defaultValue);
-            return defaultValue;
+            return bool.TryParse(row[columnName]?.ToString(), out bool value) ? value : defaultValue;
         }
 
         public static Version GetVersionColumnValue(DataRow row, string columnName)
@@ -970,7 +974,7 @@ namespace PelsaNix
                 using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
                                                  RegistryView.Registry64))
                 {
-                    using (RegistryKey key = baseKey.OpenSubKey(Constants.BRIVETORRegistryComponents, true))
+                    using (RegistryKey key = baseKey.OpenSubKey(Constants.BRIVETORRegistryComponents))
                     {
                         if (key != null)
                         {

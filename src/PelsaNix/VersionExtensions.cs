@@ -85,6 +85,9 @@ public static class VersionExtensions
         // Caller wants more precision than we support; cap it to 4.
         if (minComponents > 4) { minComponents = 4; }
         if (minComponents < 2) { minComponents = 2; }
+        // The parts the version has are kept.
+        if (v.Revision >= 0) { minComponents = 4; }
+        else if (v.Build >= 0 && minComponents < 3) { minComponents = 3; }
 
         System.Version resultVersion;
 
