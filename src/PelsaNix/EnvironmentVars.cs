@@ -143,8 +143,10 @@ namespace PelsaNix
                     // stands for the whole existing value, so "%PATH%;C:\x" appends C:\x. Other
                     // entries are kept only if not already present (case-insensitive).
                     string[] shortExpand = Value.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries);
+                    bool selfReference = shortExpand.Any(v => v.Trim() == "%" + Name + "%");
 
-                    string result = string.Empty;
+                    // Without a self-reference the existing value is kept in front when appending.
+                    string result = append && !selfReference ? existingValue.TrimEnd(separator) + separator : string.Empty;
 
                     foreach (string val in shortExpand)
                     {
@@ -164,17 +166,19 @@ namespace PelsaNix
                                 if (temp.ToLower() == value.ToLower())
                                     count++;
                             }
-                            if (count == 0 || !shortExpand.Any(v => v.Trim() == "%" + Name + "%"))
+                            if (count == 0 || !(append || selfReference))
                                 result += value + separator;
                         }
                     }
 
-                    // Without a self-reference the existing value is replaced by all the new
-                    // entries, not merged. If nothing is left, the variable stays unchanged.
+                    // Without a self-reference and without appending, the existing value is
+                    // replaced by all the new entries. If nothing is left, the variable stays
+                    // unchanged.
                     if (!string.IsNullOrEmpty(result))
                     {
                         result = result.TrimEnd(separator);
-                        Environment.SetEnvironmentVariable(Name, result, target);
+                        // The value keeps its kind, so %VAR% entries stay expandable.
+                        EnvKey.SetValue(Name, result, EnvKey.GetValueKind(Name));
                         // The 2000 ms timeout with SMTO_ABORTIFHUNG keeps a hung window from
                         // blocking the installer.
                         WinUtil.SendMessageTimeout((IntPtr)HWND_BROADCAST, WM_SETTINGCHANGE, IntPtr.Zero, "Environment", SMTO_ABORTIFHUNG, 2000, IntPtr.Zero);
@@ -278,8 +282,7 @@ namespace PelsaNix
                     if (!string.IsNullOrEmpty(result))
                     {
                         result = result.TrimEnd(separator);
-                        EnvironmentVariableTarget target = AllUsers ? EnvironmentVariableTarget.Machine : EnvironmentVariableTarget.User;
-                        Environment.SetEnvironmentVariable(Name, result, target);
+                        EnvKey.SetValue(Name, result, EnvKey.GetValueKind(Name));
                         WinUtil.SendMessageTimeout((IntPtr)HWND_BROADCAST, WM_SETTINGCHANGE, IntPtr.Zero, "Environment", SMTO_ABORTIFHUNG, 2000, IntPtr.Zero);
                     }
                     else

@@ -40,6 +40,14 @@ namespace Talvavan.BRIVETOR.Tests
                 // The hellotool packages also hold another component: 1.0.0 beside 1.0.0, 2.0.0 beside 1.1.0.
                 catalog.AddPackage(id, version, file, new FileInfo(package).Length, name != "hellotool" ? null : version == "1.0.0" ? "1.0.0" : "2.0.0");
             }
+            // A component in the default application folder, which a -config file can choose.
+            string configuredId = Guid.NewGuid().ToString();
+            catalog.AddProduct("Config Tool", "Freemium", "cfgtool", configuredId, productId: Guid.NewGuid().ToString());
+            var configured = new TestPackage("cfgtool", "1.0.0", "", Guid.Parse(configuredId));
+            configured.Content.Settings["dropSetDestination"] = "Default AppFolder";
+            string configuredPackage = configured.AddFile(Gateway.Data.File("cfgtool.txt", "cfgtool 1.0.0"), "tool.txt")
+                .Write(Gateway.Data.File(Path.Combine("files", "cfgtool.1.0.0.brivetor")));
+            catalog.AddPackage(configuredId, "1.0.0", "cfgtool.1.0.0.brivetor", new FileInfo(configuredPackage).Length);
             Directory.CreateDirectory(Gateway.Data.File(Path.Combine("releasenotes", ComponentId, "1.0.0")));
             File.WriteAllText(Gateway.Data.File(Path.Combine("releasenotes", ComponentId, "1.0.0", "notes.txt")), "what is new in 1.0.0");
             Directory.CreateDirectory(Gateway.Data.File(Path.Combine("projectfiles", ComponentId, "1.0.0")));
@@ -107,6 +115,16 @@ namespace Talvavan.BRIVETOR.Tests
             File.Delete(Path.Combine(fixture.Target, "tool.txt"));
             AssertRun(ResultCode.OK, "repair", "hellotool");
             Assert.Equal("hellotool 1.0.0", InstalledTool);
+        }
+
+        [Fact]
+        public void ConfigFileChoosesTheInstallFolder()
+        {
+            string folder = fixture.Gateway.Data.File("configured");
+            string config = fixture.Gateway.Data.File("config.json", "{ \"CustomInstallPath\": \"" + folder + "\" }");
+            AssertRun(ResultCode.OK, "install", "cfgtool", "-config", config);
+            Assert.Equal("cfgtool 1.0.0", File.ReadAllText(Path.Combine(folder, "tool.txt")));
+            AssertRun(ResultCode.OK, "uninstall", "cfgtool", "-silent");
         }
 
         [Fact]

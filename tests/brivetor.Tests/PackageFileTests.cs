@@ -68,6 +68,90 @@ namespace Talvavan.BRIVETOR.Tests
         }
 
         [Fact]
+        public void VariableAndPathKeepTheirOtherItems()
+        {
+            var test = new TestPackage("Path Test", "1.0.0", target, componentId)
+                .AddFile(temp.File("tool.exe", "tool"), "tool.exe")
+                .AddEnvironmentVariable("BRIVETOR_FILE_TEST", "$InstallDir");
+            test.Package.Settings["chkAddToPATH"] = "True";
+            string pathPackage = test.Write(temp.File("pathtest.brivetor"));
+            string saved = File.Exists(MonoRegistry.EnvironmentFile) ? File.ReadAllText(MonoRegistry.EnvironmentFile) : null;
+            try
+            {
+                // A PATH entry that only begins with the folder, and a variable that holds an item.
+                MonoRegistry.WriteEnvironment(("PATH", target + "-other"), ("BRIVETOR_FILE_TEST", "kept"));
+                var (code, output) = BrivetorRunner.Run("install", pathPackage, "-silent");
+                Assert.True(code == (int)ResultCode.OK, output);
+                Assert.Equal(target + "-other;" + target, MonoRegistry.ReadValue(MonoRegistry.EnvironmentKey, "PATH"));
+                Assert.Equal("kept;" + target, MonoRegistry.ReadValue(MonoRegistry.EnvironmentKey, "BRIVETOR_FILE_TEST"));
+
+                // The folder as the only PATH entry.
+                MonoRegistry.WriteEnvironment(("PATH", target), ("BRIVETOR_FILE_TEST", "kept;" + target));
+                (code, output) = BrivetorRunner.Run("uninstall", pathPackage, "-silent");
+                Assert.True(code == (int)ResultCode.OK, output);
+                Assert.Equal("", MonoRegistry.ReadValue(MonoRegistry.EnvironmentKey, "PATH"));
+                Assert.Equal("kept", MonoRegistry.ReadValue(MonoRegistry.EnvironmentKey, "BRIVETOR_FILE_TEST"));
+            }
+            finally
+            {
+                if (saved == null) File.Delete(MonoRegistry.EnvironmentFile); else File.WriteAllText(MonoRegistry.EnvironmentFile, saved);
+            }
+        }
+
+        [Fact]
+        public void DependencyIsInstalledWhenMissingAndCounted()
+        {
+            // The dependency waits in the package cache under its name, and is installed already.
+            Guid dependencyId = Guid.NewGuid();
+            string dependency = "DepTool" + dependencyId.ToString("N");
+            string dependencyTarget = temp.File("dependency");
+            Directory.CreateDirectory(Constants.BRIVETORPackageNewCache);
+            string dependencyPackage = new TestPackage(dependency, "1.0.0", dependencyTarget, dependencyId)
+                .AddFile(temp.File("dep.txt", "dependency"), "dep.txt")
+                .Write(Path.Combine(Constants.BRIVETORPackageNewCache, dependency));
+            string main = new TestPackage("Main Tool", "1.0.0", target, componentId)
+                .AddFile(temp.File("main.txt", "main"), "main.txt")
+                .AddRequiredComponent(dependency, "1.0.0")
+                .Write(temp.File("main.brivetor"));
+            try
+            {
+                var (code, output) = BrivetorRunner.Run("install", dependencyPackage, "-silent");
+                Assert.True(code == (int)ResultCode.OK, output);
+                File.Delete(Path.Combine(dependencyTarget, "dep.txt"));
+
+                // In its range, the installed dependency is kept and counted.
+                (code, output) = BrivetorRunner.Run("install", main, "-silent");
+                Assert.True(code == (int)ResultCode.OK, output);
+                Assert.False(File.Exists(Path.Combine(dependencyTarget, "dep.txt")));
+                Assert.Equal("1", MonoRegistry.ReadValue(Constants.BRIVETORRegistryDependencies, dependency));
+                (code, output) = BrivetorRunner.Run("uninstall", main, "-silent");
+                Assert.True(code == (int)ResultCode.OK, output);
+
+                // Below its minimum, it is installed again from the cache.
+                string newer = new TestPackage("Main Tool", "1.0.0", target, componentId)
+                    .AddRequiredComponent(dependency, "2.0.0")
+                    .Write(temp.File("newer.brivetor"));
+                (code, output) = BrivetorRunner.Run("install", newer, "-silent");
+                Assert.True(code == (int)ResultCode.OK, output);
+                Assert.True(File.Exists(Path.Combine(dependencyTarget, "dep.txt")));
+                BrivetorRunner.Run("uninstall", newer, "-silent");
+
+                // A dependency that cannot be installed stops the install.
+                string needy = new TestPackage("Needy Tool", "1.0.0", target, componentId)
+                    .AddRequiredComponent("NoSuchTool" + dependencyId.ToString("N"), "1.0.0")
+                    .Write(temp.File("needy.brivetor"));
+                (code, output) = BrivetorRunner.Run("install", needy, "-silent");
+                Assert.True(code == (int)ResultCode.InstallationError, output);
+                Assert.False(MonoRegistry.KeyExists(ComponentKey));
+            }
+            finally
+            {
+                BrivetorRunner.Run("uninstall", dependencyPackage, "-silent");
+                File.Delete(dependencyPackage);
+            }
+        }
+
+        [Fact]
         public void ExtractWritesTheFilesAndAnUninstaller()
         {
             string folder = temp.File("extracted");

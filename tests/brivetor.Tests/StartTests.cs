@@ -35,10 +35,12 @@ namespace Talvavan.BRIVETOR.Tests
             temp.Dispose();
         }
 
-        [Fact]
-        public void StartRunsTheProgramWithItsArguments()
+        [Theory]
+        [InlineData("start", "/wait")]
+        [InlineData("Start", "/WAIT")]
+        public void StartRunsTheProgramWithItsArguments(string verb, string wait)
         {
-            var (code, output) = BrivetorRunner.Run("start", "/wait", "$StartTest\\tool", "a", "b");
+            var (code, output) = BrivetorRunner.Run(verb, wait, "$StartTest\\tool", "a", "b");
             Assert.True(code == 42, output);
             Assert.Contains("args:a,b", output);
         }

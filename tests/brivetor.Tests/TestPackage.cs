@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using PelsaNix;
 
 namespace Talvavan.BRIVETOR.Tests
@@ -43,6 +45,13 @@ namespace Talvavan.BRIVETOR.Tests
         {
             Package.RegistryCreate = Table(new[] { "Hive", "KeyPath", "ValueName", "Type", "ValueData", "CanFail", "NoUninstall" },
                 "HKLM", keyPath, valueName, "String", data, "False", "False");
+            return this;
+        }
+
+        public TestPackage AddRequiredComponent(string name, string minVersion)
+        {
+            Package.RequiredComponents = Table(new[] { "ComponentName", "Embed", "MinVersion", "MaxVersion", "Condition", "Uninstall" },
+                name, "False", minVersion, "", "", "False");
             return this;
         }
 
@@ -113,7 +122,28 @@ namespace Talvavan.BRIVETOR.Tests
         /// Mono keeps the registry in folders, and a process does not see keys that another one
         /// deleted once it has read them, so this looks at the key's folder.
         /// </summary>
-        public static bool KeyExists(string hklmKey) => Directory.Exists(Path.Combine(
-            Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry", "LocalMachine", hklmKey.ToLowerInvariant().Replace('\\', '/')));
+        public static bool KeyExists(string hklmKey) => Directory.Exists(KeyFolder(hklmKey));
+
+        private static string KeyFolder(string hklmKey) => Path.Combine(
+            Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry", "LocalMachine", hklmKey.ToLowerInvariant().Replace('\\', '/'));
+
+        /// <summary>
+        /// A value of a key, read from the key's file for the same reason.
+        /// </summary>
+        public static string ReadValue(string hklmKey, string name) =>
+            XElement.Load(Path.Combine(KeyFolder(hklmKey), "values.xml")).Elements("value").FirstOrDefault(v => (string)v.Attribute("name") == name)?.Value;
+
+        public const string EnvironmentKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment";
+
+        /// <summary>
+        /// The file of the machine's environment variables, written as a file too.
+        /// </summary>
+        public static readonly string EnvironmentFile = Path.Combine(KeyFolder(EnvironmentKey), "values.xml");
+
+        public static void WriteEnvironment(params (string Name, string Value)[] values)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(EnvironmentFile));
+            new XElement("values", values.Select(v => new XElement("value", new XAttribute("name", v.Name), new XAttribute("type", "expand"), v.Value))).Save(EnvironmentFile);
+        }
     }
 }

@@ -257,7 +257,7 @@ namespace Talvavan.BRIVETOR
 				if (Command == clVerbs.Start)
 				{
 					// Check if this is an unquoted Start CMD and get the old command line parameter string
-					Match cmd = Regex.Match(Environment.CommandLine, @"(/wait\s+|start\s+)+\s*""?" + Regex.Escape(arg) + @"""?\s+(.*)$");
+					Match cmd = Regex.Match(Environment.CommandLine, @"(/wait\s+|start\s+)+\s*""?" + Regex.Escape(arg) + @"""?\s+(.*)$", RegexOptions.IgnoreCase);
 					Args.Add(arg);
 					Args.Add(cmd.Groups[2].Value);
 					break;

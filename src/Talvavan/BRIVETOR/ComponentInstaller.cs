@@ -226,10 +226,9 @@ namespace Talvavan.BRIVETOR
         {
             string process = PelsaNix.Util.AppLocation;
             string flag = add == true ? "install" : "uninstall";
-            // With a config file but without force, the config is dropped from the arguments for
-            // non-.exe packages.
+            // A config file is passed on, with or without force.
             string processArgs = string.IsNullOrEmpty(configFile) ? (byForce ? flag + " -silent -force \"" + packageFile + "\"" : flag + " -silent \"" + packageFile + "\"") :
-                                                                    (byForce ? flag + " -silent -force \"" + packageFile + "\" -config \"" + configFile + "\" " : flag + " -silent \"" + packageFile + "\"");
+                                                                    (byForce ? flag + " -silent -force \"" + packageFile + "\" -config \"" + configFile + "\" " : flag + " -silent \"" + packageFile + "\" -config \"" + configFile + "\"");
 
             if (packageFile.ToLower().EndsWith(".exe"))
             {
@@ -452,9 +451,9 @@ namespace Talvavan.BRIVETOR
         {
             Stopwatch timer = new Stopwatch();
             timer.Start();
-            // A negative timeout means waiting for up to int.MaxValue milliseconds. Large positive
-            // values overflow the seconds-to-milliseconds multiplication.
-            while (timer.ElapsedMilliseconds < (timeout_seconds < 0 ? int.MaxValue : timeout_seconds * 1000))
+            // A negative timeout means waiting for up to int.MaxValue milliseconds. The
+            // milliseconds are counted in a long, so large timeouts do not overflow.
+            while (timer.ElapsedMilliseconds < (timeout_seconds < 0 ? int.MaxValue : (long)timeout_seconds * 1000))
             {
                 if (IsTheProcessRunning(processName))
                 { 

@@ -123,8 +123,8 @@ namespace Talvavan.BRIVETOR
                                 {
                                     // Versions are parsed with strict set to false, while the
                                     // limits use the default constructor. A value that fails to
-                                    // parse throws and ends the whole table.
-                                    var addonVersion = new SemVersion(value, false);
+                                    // parse is left out.
+                                    if (!SemVersion.TryParse(value, out SemVersion addonVersion, false)) continue;
                                     if (minVersion != null)
                                     {
                                         var minVersion1 = new SemVersion(minVersion);

@@ -138,9 +138,7 @@ namespace Talvavan.BRIVETOR
 
 			//Install dependencie bottom up
 			InProcess = new List<string>();
-			InstallDepenencies(headNode);
-
-			return ResultCode.OK;
+			return InstallDepenencies(headNode);
 		}
 
 		/// <summary>
@@ -230,7 +228,7 @@ namespace Talvavan.BRIVETOR
 				// A leaf is installed directly. The root is never installed.
 				if (node.Children.Count == 0 && !node.IsRoot)
 				{
-					Install(node.Name, node.MinVersion, node.MaxVersion);
+					return Install(node.Name, node.MinVersion, node.MaxVersion);
 				}
 				else
 				{
@@ -246,12 +244,17 @@ namespace Talvavan.BRIVETOR
 						}
 						if (!InProcess.Contains(child.Name))
 						{
-							InstallDepenencies(child);
+							// A dependency that fails stops the install of the packages above it.
+							ResultCode result = InstallDepenencies(child);
+							if (result != ResultCode.OK)
+							{
+								return result;
+							}
 						}
 
 						if (node.Visited && !node.IsRoot)
 						{
-							Install(node.Name, node.MinVersion, node.MaxVersion);
+							return Install(node.Name, node.MinVersion, node.MaxVersion);
 						}
 					}
 				}
@@ -259,6 +262,7 @@ namespace Talvavan.BRIVETOR
 			catch (Exception ex)
 			{
 				QLogger.Log(string.Format("Issues in installing dependencies: {0}", ex.Message));
+				return ResultCode.InstallationError;
 			}
 
 			return ResultCode.OK;
@@ -278,9 +282,7 @@ namespace Talvavan.BRIVETOR
 
 			//Uninstall dependencies
 			InProcess = new List<string>();
-			UnInstallDepenencies(headNode);
-
-			return ResultCode.OK;
+			return UnInstallDepenencies(headNode);
 		}
 
 		/// <summary>
@@ -289,8 +291,11 @@ namespace Talvavan.BRIVETOR
 		/// <param name="node">The node to uninstall</param>
 		private static ResultCode UnInstallDepenencies(Node node)
 		{
+			ResultCode result = ResultCode.OK;
 			try
 			{
+				// As on install, a dependency shared by several parents counts once.
+				InProcess.Add(node.Name);
 				// Nodes marked as not uninstallable, and their counts, are left alone, but their
 				// children are still processed.
 				if (node.CanBeUnInstalled && !node.IsRoot)
@@ -332,7 +337,14 @@ namespace Talvavan.BRIVETOR
 
 				foreach (Node child in node.Children)
 				{
-					UnInstallDepenencies(child);
+					if (!InProcess.Contains(child.Name))
+					{
+						ResultCode childResult = UnInstallDepenencies(child);
+						if (childResult != ResultCode.OK)
+						{
+							result = childResult;
+						}
+					}
 				}
 			}
 			catch (Exception ex)
@@ -340,7 +352,7 @@ namespace Talvavan.BRIVETOR
 				QLogger.Log(string.Format("Issues in Uninstalling node: {0}", ex.Message));
 			}
 
-			return ResultCode.OK;
+			return result;
 		}
 
 		/// <summary>
@@ -381,11 +393,11 @@ namespace Talvavan.BRIVETOR
 					if (productCode != null)
 					{
 						SemVersion semInstalledVersion = new SemVersion(productCode);
-						// Trimming to 4 parts, when the string then differs from the full
-						// SemVersion (for example, with a prerelease or build tag), makes the
-						// package install again without checking the range.
+						// Trimming to 4 parts, when the trimmed SemVersion then differs from the
+						// numbers alone (with a prerelease or build tag), makes the package
+						// install again without checking the range.
 						Version installedVersion = new Version(semInstalledVersion.Trim(4).ToString());
-						if (semInstalledVersion.ToString() != installedVersion.ToString())
+						if (semInstalledVersion.Trim(4).ToString() != installedVersion.ToString())
 						{
 							needInstallation = true;
 							return ResultCode.OK;
@@ -394,12 +406,11 @@ namespace Talvavan.BRIVETOR
 						if (!string.IsNullOrEmpty(minVer))
 						{
 							Version minMinorVersion = new Version(minVer);
-							// An installed version below the minimum returns WrongVersion and
-							// needs no install. Install does not read this result, so the package
-							// is skipped.
-							if (installedVersion.CompareTo(minMinorVersion) < 0)
+							// An installed version below the minimum returns WrongVersion and is
+							// installed again from the package.
+							if (installedVersion.FullCompareTo(minMinorVersion) < 0)
 							{
-								needInstallation = false;
+								needInstallation = true;
 								return ResultCode.WrongVersion;
 							}
 						}
@@ -407,13 +418,15 @@ namespace Talvavan.BRIVETOR
 						if (!string.IsNullOrEmpty(maxVer))
 						{
 							Version maxVersion = new Version(maxVer);
-							if (installedVersion.CompareTo(maxVersion) > 0)
+							if (installedVersion.FullCompareTo(maxVersion) > 0)
 							{
 								needInstallation = false;
 								return ResultCode.WrongVersion;
 							}
 						}
 
+						// Inside the range the installed package is kept.
+						needInstallation = false;
 					}
 					else
 					{
@@ -493,7 +506,8 @@ namespace Talvavan.BRIVETOR
 			{
 				QLogger.Log("Skipping Installation as {0} is already installed with correct or covered version", Name);
 				//Needed to store information of common dependencies which can be used to determine us whether to uninstall an already installed package
-				int count = int.Parse(RegistryHelper.readValue(Microsoft.Win32.RegistryHive.LocalMachine, Constants.BRIVETORRegistryDependencies, Name, Microsoft.Win32.RegistryView.Registry64));
+				// A package installed outside this tool has no count yet.
+				int count = int.Parse(RegistryHelper.readValue(Microsoft.Win32.RegistryHive.LocalMachine, Constants.BRIVETORRegistryDependencies, Name, Microsoft.Win32.RegistryView.Registry64) ?? "0");
 				RegistryHelper.writeValue(Microsoft.Win32.RegistryHive.LocalMachine, Constants.BRIVETORRegistryDependencies, Name, (count + 1).ToString(), Microsoft.Win32.RegistryView.Registry64);
 			}
 

@@ -100,9 +100,14 @@ namespace Talvavan.BRIVETOR
                     // lacks it (case-insensitive). Example: old "C:\a", Name X, Value
                     // "%X%;C:\b;c:\A" gives "C:\a;C:\b".
                     string[] values = Value.Split(new char[] { separator }, StringSplitOptions.RemoveEmptyEntries);
+                    bool selfReference = values.Any(v => v.Trim() == string.Format("%{0}%", Name));
 
-                    // Without a %Name% item the old value is not carried over. Only the items it
-                    // did not already contain are written.
+                    // Without a %Name% item the old value is kept in front when appending, and
+                    // replaced by all the items otherwise.
+                    if (append && !selfReference)
+                    {
+                        newValue = oldValue.TrimEnd(new char[] { EnvironmentVars.separator }) + EnvironmentVars.separator;
+                    }
                     foreach (string val in values)
                     {
                         string envValue = val.Trim();
@@ -124,18 +129,18 @@ namespace Talvavan.BRIVETOR
                             }
                         }
 
-                        if (!exists)
+                        if (!exists || !(append || selfReference))
                         {
                             newValue += envValue + EnvironmentVars.separator;
                         }
                     }
 
-                    // When every item already exists, nothing is written and no broadcast is sent,
-                    // yet the method still returns true.
+                    // When nothing is left to write, no broadcast is sent, yet the method still
+                    // returns true. The value keeps its kind, so %VAR% items stay expandable.
                     if (!string.IsNullOrEmpty(newValue))
                     {
                         newValue = newValue.TrimEnd(new char[] { EnvironmentVars.separator });
-                        Environment.SetEnvironmentVariable(Name, newValue, target);
+                        key.SetValue(Name, newValue, key.GetValueKind(Name));
                         // Broadcasts WM_SETTINGCHANGE (26) with "Environment" to all top-level
                         // windows (HWND_BROADCAST) and aborts on hung windows within 2 s. Without
                         // it, running programs keep their stale environment.
@@ -191,8 +196,8 @@ namespace Talvavan.BRIVETOR
 
                 QLogger.LogDebug("Removing ENV var: {0} = {1}", Name, Value);
                 RegistryKey key = root.CreateSubKey(AllUsers ? HKLMEnv : HKCUEnv);
-                // This read expands %VAR% references, unlike the reads in the add methods.
-                string value = (string)key.GetValue(Name, null);
+                // The raw stored text is read, as in the add methods, so %VAR% references stay.
+                string value = (string)key.GetValue(Name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 string newValue = value;
                 newValue = newValue?.Trim(new char[] { EnvironmentVars.separator });
                 // A trailing separator lets every item, including the last, be matched below as
@@ -201,8 +206,8 @@ namespace Talvavan.BRIVETOR
                 if (value != null)
                 {
                     string[] oldValues = Value.Split(new char[] { separator }, StringSplitOptions.RemoveEmptyEntries);
-                    // A single-item Value deletes the whole variable, whatever it currently holds.
-                    if (oldValues.Count<string>() == 1)
+                    // A single-item Value that is the whole variable deletes it.
+                    if (oldValues.Count<string>() == 1 && value.Trim(new char[] { separator }).Trim().ToLower() == oldValues[0].Trim().ToLower())
                     {
                         key.DeleteValue(Name, false);
                         return true;
@@ -219,10 +224,9 @@ namespace Talvavan.BRIVETOR
                             {
                                 if (str3.ToLower() == envValue.ToLower())
                                 {
-                                    // The match is case-insensitive, but Replace uses the caller's
-                                    // casing. It only removes the stored text when the casing
-                                    // agrees.
-                                    newValue = newValue.Replace(envValue + separator, "");
+                                    // The match is case-insensitive; the whole stored item is
+                                    // removed as it is written.
+                                    newValue = (separator + newValue).Replace(separator + str3 + separator, separator.ToString()).Substring(1);
                                 }
                             }
                         }
@@ -231,8 +235,7 @@ namespace Talvavan.BRIVETOR
                     if (!string.IsNullOrEmpty(newValue))
                     {
                         newValue = newValue.TrimEnd(new char[] { EnvironmentVars.separator });
-                        EnvironmentVariableTarget target = AllUsers ? EnvironmentVariableTarget.Machine : EnvironmentVariableTarget.User;
-                        Environment.SetEnvironmentVariable(Name, newValue, target);
+                        key.SetValue(Name, newValue, key.GetValueKind(Name));
                         WinUtil.SendMessageTimeout((IntPtr)65535, 26, IntPtr.Zero, "Environment", 2, 2000, IntPtr.Zero);
                     }
                     else
@@ -271,9 +274,9 @@ namespace Talvavan.BRIVETOR
                     {
                         // A missing PATH is read as empty, so the first add produces ";folder".
                         string path = (string)key.GetValue("PATH", string.Empty, RegistryValueOptions.DoNotExpandEnvironmentNames);
-                        // This is a substring test, not a per-entry test. "C:\Tools" counts as
-                        // present when PATH holds "C:\Tools2".
-                        if (path.ToLower().Contains(folder.ToLower()))
+                        // Each entry is compared whole, so "C:\Tools" is not present when PATH
+                        // holds only "C:\Tools2".
+                        if (path.Split(new char[] { ';' }).Any(p => p.Trim().TrimEnd('\\').ToLower() == folder.TrimEnd('\\').ToLower()))
                         {
                             return true;
                         }
@@ -308,7 +311,7 @@ namespace Talvavan.BRIVETOR
                         // Trailing backslashes are ignored on both sides, so "C:\a\" and "C:\a"
                         // match.
                         string val = folder.TrimEnd(new char[] { '\\' }).ToLower();
-                        bool remaining = false;
+                        bool removed = false;
                         foreach (string p in path.Split(new char[] { ';' },
                             StringSplitOptions.RemoveEmptyEntries))
                         {
@@ -317,16 +320,16 @@ namespace Talvavan.BRIVETOR
                             if ((p.TrimEnd(new char[] { '\\' }).ToLower() == val) 
                                 || (!exactMatch && p.ToLower().StartsWith(val + "\\")))
                             {
+                                removed = true;
                                 continue;
                             }
 
                             newVal += p + EnvironmentVars.separator;
-                            remaining = true;
                         }
 
-                        // If every entry was removed, PATH is left untouched and the method
-                        // returns false. A PATH that is empty to begin with also returns false.
-                        if (remaining)
+                        // PATH is written when an entry was removed, even the last one. If none
+                        // was, PATH is left untouched and the method returns false.
+                        if (removed)
                         {
                             QLogger.LogDebug("Setting PATH = {0}", newVal);
                             key.SetValue("PATH", newVal.TrimEnd(

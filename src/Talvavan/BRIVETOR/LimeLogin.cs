@@ -105,14 +105,16 @@ namespace Talvavan.BRIVETOR
                     }
                 }
             }
-            // Strips surrounding quotes only when a quoted run of at least one character is
-            // present, so a lone quote is kept.
-            if (Regex.IsMatch(username, "\".+\""))
+            // A password alone leaves the user name empty, which the sign-in refuses.
+            username = username ?? string.Empty;
+            // Strips surrounding quotes only when the whole text is quoted around at least one
+            // character, so a lone quote is kept.
+            if (Regex.IsMatch(username, "^\".+\"$"))
             {
                 username = username.TrimEnd('"').TrimStart('"');
             }
 
-            if (Regex.IsMatch(password, "\".+\""))
+            if (Regex.IsMatch(password, "^\".+\"$"))
             {
                 password = password.TrimEnd('"').TrimStart('"');
             }

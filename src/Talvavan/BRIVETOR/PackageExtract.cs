@@ -52,12 +52,8 @@ namespace Talvavan.BRIVETOR
                 scriptWriter.WriteLine("del %0");
             }
 
-            // copy the package into that folder
-            CopyFile(packageFile, Path.Combine(uninstallDir, Path.GetFileName(packageFile)));
-
-            // Always OK: a failed package copy is only logged by CopyFile, so the script can exist
-            // without its package.
-            return ResultCode.OK;
+            // copy the package into that folder; the script needs it.
+            return CopyFile(packageFile, Path.Combine(uninstallDir, Path.GetFileName(packageFile))) ? ResultCode.OK : ResultCode.ErrorCopyingPackage;
         }
 
         private static void CreateUninstallDir(string uninstallPath)

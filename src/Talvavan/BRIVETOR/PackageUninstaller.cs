@@ -1061,7 +1061,8 @@ namespace Talvavan.BRIVETOR
                     {
                         string Profile = dr["Profile"].ToString();
                         string Name = dr["Name"].ToString();
-                        string Value = dr["Value"].ToString();
+                        // Resolved as on install, so the removal finds the item that was written.
+                        string Value = BRIVETORAlias.ResolveVariables(dr["Value"].ToString(), package, runInfo.ResourceFolder, runInfo.TargetFolder, UIMode.Reduced);
                         string noUninstall = dr["NoUninstall"].ToString();
                         // A variable is removed unless NoUninstall is explicitly true. A
                         // non-boolean value throws, and the catch ends the loop.
@@ -1352,13 +1353,17 @@ namespace Talvavan.BRIVETOR
                                     allClosed = false;
                                     process.Kill();
                                 }
-                                process.Close();
                             }
                             if (!allClosed)
                             {
                                 // Wait a bit before checking again to avoid high CPU utilization.
                                 System.Threading.Thread.Sleep(1000);
                             }
+                        }
+                        // Closed once no round needs them any more.
+                        foreach (var process in processList)
+                        {
+                            process.Close();
                         }
                         if (!allClosed)
                         {

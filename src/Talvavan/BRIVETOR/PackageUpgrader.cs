@@ -82,12 +82,17 @@ namespace Talvavan.BRIVETOR
                 return ResultCode.OK;
             }
 
+            ResultCode result = ResultCode.OK;
             foreach(var upgrade in upgrades)
             {
-                UpgradePackage(upgrade.Item1, upgrade.Item2);
+                ResultCode upgradeResult = UpgradePackage(upgrade.Item1, upgrade.Item2);
+                if (upgradeResult != ResultCode.OK)
+                {
+                    result = upgradeResult;
+                }
             }
 
-            return ResultCode.OK;
+            return result;
         }
 
         private static ResultCode UpgradePackage(PackageInfo Info, PackageComponent package)

@@ -81,13 +81,17 @@ namespace Talvavan.BRIVETOR
                 return ResultCode.OK;
             }
 
+            // A failed component leaves its error as the overall result.
+            ResultCode result = ResultCode.OK;
             foreach (var upgrade in upgrades)
             {
-                // The result of each upgrade is not collected, so a failed component still leaves
-                // the overall result as OK.
-                UpgradePackage(upgrade.Item1, upgrade.Item2);
+                ResultCode upgradeResult = UpgradePackage(upgrade.Item1, upgrade.Item2);
+                if (upgradeResult != ResultCode.OK)
+                {
+                    result = upgradeResult;
+                }
             }
-            return ResultCode.OK;
+            return result;
         }
 
         /// <summary>
@@ -97,9 +101,9 @@ namespace Talvavan.BRIVETOR
         static ResultCode UpgradePackage(PackageInfo Info, PackageComponent package)
         {
             Program.PrintMessage($"Upgrading {Info.componentName} to v{Info.NewerVersion}", true);
-            // An empty token list is treated as a catalog fault, and the component is skipped
-            // before any download.
-            if (package.fileTokens == null || package.fileTokens.Count == 0)
+            // An empty token or file list is treated as a catalog fault, and the component is
+            // skipped before any download.
+            if (package.fileTokens == null || package.fileTokens.Count == 0 || package.files == null || package.files.Count == 0)
             {
                 Program.PrintMessage($"  Invalid file token for {Info.componentName}, skipping", true);
                 return ResultCode.CatalogError;
