@@ -120,7 +120,8 @@ namespace PelsaNix
                 {
                     // The clone's origin is set back to the URL without the user name and token, so
                     // its configuration does not keep them. Git names the folder after the URL.
-                    string cloneFolder = gitUrl.TrimEnd('/').Substring(gitUrl.TrimEnd('/').LastIndexOf('/') + 1);
+                    string cloneFolder = gitUrl.TrimEnd('/');
+                    cloneFolder = cloneFolder.Substring(cloneFolder.LastIndexOf('/') + 1);
                     cloneFolder = (cloneFolder.EndsWith(".git") ? cloneFolder.Substring(0, cloneFolder.Length - 4) : cloneFolder) + (bareClone ? ".git" : "");
                     result = GitShellWrapper("git -C \"" + cloneFolder + "\" remote set-url origin " + gitUrl, out output);
                 }

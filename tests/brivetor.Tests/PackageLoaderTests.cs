@@ -69,7 +69,7 @@ namespace Talvavan.BRIVETOR.Tests
                 }
             }
         }
-    
+
         [Fact]
         public void SelfExtractingPackageIsReadWithTheCallersKey()
         {

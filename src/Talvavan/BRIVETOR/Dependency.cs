@@ -396,8 +396,9 @@ namespace Talvavan.BRIVETOR
 						// Trimming to 4 parts, when the trimmed SemVersion then differs from the
 						// numbers alone (with a prerelease or build tag), makes the package
 						// install again without checking the range.
-						Version installedVersion = new Version(semInstalledVersion.Trim(4).ToString());
-						if (semInstalledVersion.Trim(4).ToString() != installedVersion.ToString())
+						string trimmedVersion = semInstalledVersion.Trim(4).ToString();
+						Version installedVersion = new Version(trimmedVersion);
+						if (trimmedVersion != installedVersion.ToString())
 						{
 							needInstallation = true;
 							return ResultCode.OK;
