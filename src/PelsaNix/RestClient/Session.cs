@@ -10,7 +10,6 @@ using System.Text;
 using PelsaNix.LIME;
 using Newtonsoft.Json.Linq;
 using PelsaNix.LIME.Model;
-using static PelsaNix.Common.CommonClass;
 using System.Net.Http;
 using System.IO;
 
@@ -100,14 +99,13 @@ namespace PelsaNix.RestClient
             // This keeps a reference to the token set used for the request, not a copy.
             // retryCredentials compares its access token with the current one to tell whether
             // someone else already refreshed.
-            OauthTokens mTokensClone = new OauthTokens();
-            mTokensClone = mTokens;
+            OauthTokens tokensUsed = mTokens;
             SessionResponse response = await sessionMgr.SendGetReq(command);
             // One refresh and one retry only. A second invalid-token answer is reported as
             // RequireReauth below.
             if (response != null && response.HasInvalidToken)
             {
-                mTokens = await retryCredentials(mTokensClone, false);
+                mTokens = await retryCredentials(tokensUsed, false);
                 if (mTokens != null && mTokens.status == AuthStatus.Success)
                 {
                     response = await sessionMgr.SendGetReq(command);
@@ -594,13 +592,12 @@ namespace PelsaNix.RestClient
             SessionResponse response = null;
             try
             {
-                OauthTokens mTokensClone = new OauthTokens();
-                mTokensClone = mTokens;
+                OauthTokens tokensUsed = mTokens;
                 response = await sessionMgr.SendGetReq(command);
                 //request with refresh token if we fail with 401(Unauthorised)
                 if (response.IsUnauthorized && response.HasInvalidToken)
                 {
-                    mTokens = await retryCredentials(mTokensClone, useFileToken);
+                    mTokens = await retryCredentials(tokensUsed, useFileToken);
                     if (mTokens.status == AuthStatus.Success)
                     {
                         response = await sessionMgr.SendGetReq(command);
@@ -655,13 +652,12 @@ namespace PelsaNix.RestClient
             SessionResponse response = null;
             try
             {
-                OauthTokens mTokensClone = new OauthTokens();
-                mTokensClone = mTokens;
+                OauthTokens tokensUsed = mTokens;
                 response = await sessionMgr.SendPutReq(command, payload);
                 //request with refresh token if we fail with 401(Unauthorised)
                 if (response.IsUnauthorized && response.HasInvalidToken)
                 {
-                    mTokens = await retryCredentials(mTokensClone);
+                    mTokens = await retryCredentials(tokensUsed);
                     if (mTokens.status == AuthStatus.Success)
                     {
                         response = await sessionMgr.SendPutReq(command, payload);
@@ -709,13 +705,12 @@ namespace PelsaNix.RestClient
             SessionResponse response = null;
             try
             {
-                OauthTokens mTokensClone = new OauthTokens();
-                mTokensClone = mTokens;
+                OauthTokens tokensUsed = mTokens;
                 response = await sessionMgr.SendPostReq(command, payload);
                 //request with refresh token if we fail with 401(Unauthorised)
                 if (response.IsUnauthorized && response.HasInvalidToken)
                 {
-                    mTokens = await retryCredentials(mTokensClone);
+                    mTokens = await retryCredentials(tokensUsed);
                     if (mTokens.status == AuthStatus.Success)
                     {
                         response = await sessionMgr.SendPostReq(command, payload);
