@@ -254,15 +254,15 @@ namespace PelsaNix
                 TypeConverter.StandardValuesCollection values = null;
                 if (Pkg.TargetOS == TargetOS.Windows)
                 {
-                    values = new TypeConverter.StandardValuesCollection(((IEnumerable<WinSupportedArchs>)Enum.GetValues(typeof(WinSupportedArchs))).Cast<WinSupportedArchs>().ToList());
+                    values = new TypeConverter.StandardValuesCollection(Enum.GetValues(typeof(WinSupportedArchs)).Cast<WinSupportedArchs>().ToList());
                 }
                 else if (Pkg.TargetOS == TargetOS.Linux)
                 {
-                    values = new TypeConverter.StandardValuesCollection(((IEnumerable<LinuxSupportedArchs>)Enum.GetValues(typeof(LinuxSupportedArchs))).Cast<LinuxSupportedArchs>().ToList());
+                    values = new TypeConverter.StandardValuesCollection(Enum.GetValues(typeof(LinuxSupportedArchs)).Cast<LinuxSupportedArchs>().ToList());
                 }
                 else
                 {
-                    values = new TypeConverter.StandardValuesCollection(((IEnumerable<MacSupportedArchs>)Enum.GetValues(typeof(MacSupportedArchs))).Cast<MacSupportedArchs>().ToList());
+                    values = new TypeConverter.StandardValuesCollection(Enum.GetValues(typeof(MacSupportedArchs)).Cast<MacSupportedArchs>().ToList());
                 }
                 return values;
             }
@@ -286,11 +286,11 @@ namespace PelsaNix
                 TypeConverter.StandardValuesCollection values = null;
                 if (Pkg.TargetOS == TargetOS.Linux)
                 {
-                    values = new TypeConverter.StandardValuesCollection(((IEnumerable<LinuxDistEnum>)Enum.GetValues(typeof(LinuxDistEnum))).Cast<LinuxDistEnum>().ToList());
+                    values = new TypeConverter.StandardValuesCollection(Enum.GetValues(typeof(LinuxDistEnum)).Cast<LinuxDistEnum>().ToList());
                 }
                 else
                 {
-                    values = new TypeConverter.StandardValuesCollection(((IEnumerable<LinuxDistPlaceholderWindows>)Enum.GetValues(typeof(LinuxDistPlaceholderWindows))).Cast<LinuxDistPlaceholderWindows>().ToList());
+                    values = new TypeConverter.StandardValuesCollection(Enum.GetValues(typeof(LinuxDistPlaceholderWindows)).Cast<LinuxDistPlaceholderWindows>().ToList());
                 }
                 return values;
             }

@@ -243,14 +243,14 @@ namespace PelsaNix
                 var Aes = this.AES;
                 var tmp = new AesCryptoServiceProvider()
                 {
-                    BlockSize = cypher.IVLen > 0 ? (int)cypher.IVLen * 8 : 128,
-                    KeySize = cypher.KeyLen > 0 ? (int)cypher.KeyLen * 8 : 256,
+                    BlockSize = cypher.IVLen > 0 ? cypher.IVLen * 8 : 128,
+                    KeySize = cypher.KeyLen > 0 ? cypher.KeyLen * 8 : 256,
                     Mode = CipherMode.CBC,
                     Padding = PaddingMode.PKCS7
                 };
                 if (cypher.IVLen > 0)
                 {
-                    tmp.IV = cypher.AESIV.Take((int)cypher.IVLen).ToArray();
+                    tmp.IV = cypher.AESIV.Take(cypher.IVLen).ToArray();
                 }
                 else
                 {
@@ -258,7 +258,7 @@ namespace PelsaNix
                 }
                 if (cypher.KeyLen > 0)
                 {
-                    tmp.Key = cypher.AESKey.Take((int)cypher.KeyLen).ToArray();
+                    tmp.Key = cypher.AESKey.Take(cypher.KeyLen).ToArray();
                 }
                 else if (cypher.isDefaultKey)
                 {

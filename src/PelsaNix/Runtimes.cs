@@ -741,7 +741,7 @@ namespace PelsaNix
             try
             {
                 // A null BRIVETORAndroidNDK is replaced with an empty path.
-                if (!RegistryHelper.HKLMkeyExists(Constants.BRIVETORAndroidNDK ?? ""))
+                if (!RegistryHelper.HKLMkeyExists(Constants.BRIVETORAndroidNDK))
                 {
                     writeRegKeyFramework(downloadPath);
                     return true;
@@ -760,7 +760,7 @@ namespace PelsaNix
             urlstr = "";
             try
             {
-                urlstr = RegistryHelper.HKLMreadValue(Constants.BRIVETORAndroidNDK ?? "", "downloadURL");
+                urlstr = RegistryHelper.HKLMreadValue(Constants.BRIVETORAndroidNDK, "downloadURL");
                 return true;
             }
             catch (Exception e)
@@ -772,9 +772,9 @@ namespace PelsaNix
 
         public static void DeleteAndroidNDKRegKey()
         {
-            RegistryHelper.HKLMdeleteValue(Constants.BRIVETORAndroidNDK ?? "", "InstallationDate");
-            RegistryHelper.HKLMdeleteValue(Constants.BRIVETORAndroidNDK ?? "", "downloadURL");
-            RegistryHelper.HKLMdeleteValue(Constants.BRIVETORAndroidNDK ?? "", "Install Location");
+            RegistryHelper.HKLMdeleteValue(Constants.BRIVETORAndroidNDK, "InstallationDate");
+            RegistryHelper.HKLMdeleteValue(Constants.BRIVETORAndroidNDK, "downloadURL");
+            RegistryHelper.HKLMdeleteValue(Constants.BRIVETORAndroidNDK, "Install Location");
         }
 
         /// <summary>
@@ -784,10 +784,10 @@ namespace PelsaNix
         public static bool writeRegKeyFramework(string downloadPath)
         {
 
-            RegistryHelper.HKLMwriteValue(Constants.BRIVETORAndroidNDK ?? "", "InstallationDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-            RegistryHelper.HKLMwriteValue(Constants.BRIVETORAndroidNDK ?? "", "downloadURL", downloadPath);
+            RegistryHelper.HKLMwriteValue(Constants.BRIVETORAndroidNDK, "InstallationDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            RegistryHelper.HKLMwriteValue(Constants.BRIVETORAndroidNDK, "downloadURL", downloadPath);
             String driveName = System.IO.Path.GetPathRoot(Environment.SystemDirectory);
-            RegistryHelper.HKLMwriteValue(Constants.BRIVETORAndroidNDK ?? "", "Install Location", Constants.AndroidNDKPath);
+            RegistryHelper.HKLMwriteValue(Constants.BRIVETORAndroidNDK, "Install Location", Constants.AndroidNDKPath);
             return true;
         }
         /// <summary>

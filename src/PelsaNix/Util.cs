@@ -237,7 +237,7 @@ namespace PelsaNix
 
         public static uint FNV1Hash32(byte[] buffer, uint offset = 0)
         {
-            uint hash = offset == 0 ? (uint)2166136261 : offset;
+            uint hash = offset == 0 ? 2166136261 : offset;
 
             uint prime = 16777619;
             foreach (byte data in buffer)

@@ -22,8 +22,6 @@ namespace PelsaNix.SLSA
             try
             {
                 QLogger.Log($"Starting Generate Provenanace Statement for {filePath}");
-                var statement = new ProvenanceStatement();
-                var fileName = Path.GetFileName(filePath);
                 var artifactName = Path.GetFileNameWithoutExtension(filePath);
                 // Reads the whole file once to hash it, so large packages cost a full read here.
                 var sha256 = GetSha256(filePath);
