@@ -38,7 +38,7 @@ namespace Talvavan.BRIVETOR
                 if (Components == null) return components;
                 foreach (DataRow dr in Components.Rows)
                 {
-                    string strComponentName = (string)Util.GetColumnValue(dr, "ComponentName");
+                    string strComponentName = Util.GetColumnValue(dr, "ComponentName");
 
                     // Rows with no component name are skipped and touch none of the flags.
                     if (strComponentName != null)
@@ -180,8 +180,7 @@ namespace Talvavan.BRIVETOR
         public static bool GetInstalledComponentVersionDetail(string componentName, string version, out List<Tuple<string, string>> versionDetail)
         {
             versionDetail = new List<Tuple<string, string>>();
-            var dependencyList = new List<Tuple<string, string>>();
-            dependencyList = MultipleInstallationregistry.GetInstalledComponent(componentName);
+            var dependencyList = MultipleInstallationregistry.GetInstalledComponent(componentName);
            
             foreach (var dependency in dependencyList)
             {

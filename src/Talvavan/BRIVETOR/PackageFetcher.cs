@@ -160,7 +160,6 @@ namespace Talvavan.BRIVETOR
                 Program.PrintMessage("ERROR - Invalid file token!");
                 return ResultCode.CatalogError;
             }
-            string name = null;
             string releaseNotePath = null;
 
             ResultCode result = Downloader.DownloadServerReleaseNote(resPackage.files[0], resPackage.componentId, out releaseNotePath, targetArch, forceDownload, true, resPackage.version /*version*/);
@@ -178,12 +177,10 @@ namespace Talvavan.BRIVETOR
                 return ResultCode.DownloadError;
             }
 
-            name = releaseNotePath;
-
-            Program.PrintMessage(Constants.releaseNoteFetcherIdentifier + name);
+            Program.PrintMessage(Constants.releaseNoteFetcherIdentifier + releaseNotePath);
             // Only set on success, so after a failure it still holds the path from an earlier
             // call.
-            DownloadedReleaseNotePath = name;
+            DownloadedReleaseNotePath = releaseNotePath;
             return ResultCode.OK;
         }
 

@@ -52,8 +52,7 @@ namespace Talvavan.BRIVETOR
         private static VersionInfoMultipleInstall GetVersionsInfoMultipleInstall(List<InstallVersionInfo> installations,
             GuiVersionInfo newestVersion)
         {
-            VersionInfoMultipleInstall versionMultipleInstall = null;
-            versionMultipleInstall = new VersionInfoMultipleInstall
+            VersionInfoMultipleInstall versionMultipleInstall = new VersionInfoMultipleInstall
             {
                 installedVersions = new List<InstalledVersionMultipleInstall>(),
                 availableVersion = newestVersion?.version?.ToString() 

@@ -82,12 +82,12 @@ namespace Talvavan.BRIVETOR
             runInfo.TargetFolder = CheckCustomPath(runInfo.TargetFolder, runInfo.Package.Properties.Version);
             if (runInfo.TargetFolder == null)
             {
-                QLogger.Log("Target folder is null when checking for custom path", new object[] { });
+                QLogger.Log("Target folder is null when checking for custom path");
                 return ResultCode.UninstallationError;
             }
 
 
-            QLogger.Log("Removing package: {0}", new object[] { packageFile });
+            QLogger.Log("Removing package: {0}", packageFile);
             ResultCode res = PelsaNix.ResultCode.OK;
 
             // In forced mode the shared-component guard is skipped, so shared components can be
@@ -194,7 +194,7 @@ namespace Talvavan.BRIVETOR
             // returns OK afterwards.
             if (cleanupResult != ResultCode.OK)
             {
-                QLogger.LogError("Unable to clean the BRIVETOR registry, uninstall failed", new object[] { });
+                QLogger.LogError("Unable to clean the BRIVETOR registry, uninstall failed");
                 Program.ReportProgress(runInfo, ProgressStep.Done, -1, "Uninstall failed!", ProgressMessageType.Fatal);
             }
 
@@ -238,14 +238,14 @@ namespace Talvavan.BRIVETOR
                 {
                     msg = "Force uninstall completed";
                 }
-                QLogger.Log(msg, new object[] { });
+                QLogger.Log(msg);
                 Program.ReportProgress(runInfo, ProgressStep.Done, -1, msg, ProgressMessageType.Info);
 
                 return ResultCode.OK;
             }
             else if (res == PelsaNix.ResultCode.OK)
             {
-                QLogger.Log("Uninstall successful", new object[] { });
+                QLogger.Log("Uninstall successful");
                 Program.ReportProgress(runInfo, ProgressStep.Done, -1, "Uninstall successful", ProgressMessageType.Info);
                 return ResultCode.OK;
             }
@@ -257,7 +257,7 @@ namespace Talvavan.BRIVETOR
 
         private static ResultCode CheckForSharedComponent()
         {
-            QLogger.Log("Checking shared components", new object[] { });
+            QLogger.Log("Checking shared components");
             // Convert.ToBoolean gives false for a null setting and throws for text that is neither
             // "True" nor "False".
             bool sharedComponent = Convert.ToBoolean(package.Settings.ItemValue("chkBoxSharedComponent"));
@@ -277,7 +277,7 @@ namespace Talvavan.BRIVETOR
         /// </summary>
         private static ResultCode checkEnvironment()
         {
-            QLogger.Log("Checking environment", new object[] { });
+            QLogger.Log("Checking environment");
             return ResultCode.OK;
         }
 
@@ -310,7 +310,7 @@ namespace Talvavan.BRIVETOR
             }
             catch (Exception ex)
             {
-                QLogger.LogException(ex, "Exception occurred in uninstalling embedded packages", new object[] { });
+                QLogger.LogException(ex, "Exception occurred in uninstalling embedded packages");
                 forceErrorCount++;
             }
             return ResultCode.OK;
@@ -331,7 +331,7 @@ namespace Talvavan.BRIVETOR
             {
                 if (package.RequiredComponents != null)
                 {
-                    QLogger.Log("Trying uninstallation of required components", new object[] { });
+                    QLogger.Log("Trying uninstallation of required components");
 
                     // Obtaining list of installed applications.
                     installedPackages = ProductHelper.GetInstalledPackages(true);
@@ -355,7 +355,7 @@ namespace Talvavan.BRIVETOR
                                     embeddedComponent = dr["EmbedFileName"].ToString();
                                     if (string.IsNullOrEmpty(embeddedComponent))
                                     {
-                                        QLogger.LogWarning("Unable to get file information for embedded component {0}", new object[] { componentName });
+                                        QLogger.LogWarning("Unable to get file information for embedded component {0}", componentName);
                                         continue;
                                     }
                                     else
@@ -377,7 +377,7 @@ namespace Talvavan.BRIVETOR
                                         // Checking if the component in the installSet list is installed previously or not.
                                         if(installedPackages?.Where(p => p.componentName == componentName)?.FirstOrDefault() == null)
                                         {
-                                            QLogger.Log("{0} belongs to installSet and its not installed, Skipping the uninstall", new object[] { componentName });
+                                            QLogger.Log("{0} belongs to installSet and its not installed, Skipping the uninstall", componentName);
                                             continue;
                                         }
                                     }
@@ -411,7 +411,7 @@ namespace Talvavan.BRIVETOR
                                     // Enum.GetName returns null for a status that is not a defined
                                     // ResultCode, and that concatenates as an empty reason.
                                     componentUninstallationErrorMessage = "Unable to install " + componentName + ". Reason: " + Enum.GetName(typeof(ResultCode), status);
-                                    QLogger.LogError(componentUninstallationErrorMessage, new object[] { });
+                                    QLogger.LogError(componentUninstallationErrorMessage);
 
                                     return ResultCode.ErrorUninstallingRequiredComponents;
                                 }
@@ -424,7 +424,7 @@ namespace Talvavan.BRIVETOR
             catch (Exception ex)
             {
                 forceErrorCount++;
-                QLogger.LogException(ex, "Exception occurred in uninstalling embedded components", new object[] { });
+                QLogger.LogException(ex, "Exception occurred in uninstalling embedded components");
             }
             return ResultCode.OK;
         }
@@ -458,7 +458,7 @@ namespace Talvavan.BRIVETOR
                     if (!Shell.executeShellCommand("\"" + packageFilePath + "\"", arguments, out string stdout, out int returnCode, timeoutInMilliseconds:Constants.UninstallTimeoutMinutes*60*1000) || returnCode != 0)
                     {
                         forceErrorCount++;
-                        QLogger.LogError("Error uninstalling embedded package {0}: {1}", new object[] { packageFilePath, stdout });
+                        QLogger.LogError("Error uninstalling embedded package {0}: {1}", packageFilePath, stdout);
                         // Enum.GetName maps the child's exit code onto this ResultCode enum. A
                         // code that is not defined there yields an empty reason.
                         componentUninstallationErrorMessage = "Unable to uninstall " + Path.GetFileName(packageFile) + ". Reason: " + Enum.GetName(typeof(ResultCode), returnCode);
@@ -469,7 +469,7 @@ namespace Talvavan.BRIVETOR
 
                 if (Path.GetExtension(packageFile).Equals(".brivetor"))
                 {
-                    QLogger.Log(" Uninstalling embedded package {0}", new object[] { packageFile });
+                    QLogger.Log(" Uninstalling embedded package {0}", packageFile);
 
                     if (!UninstallEmbeddedComponentPackage(packageFile))
                     {
@@ -481,7 +481,7 @@ namespace Talvavan.BRIVETOR
             {
                 // Exceptions are swallowed and OK is returned, so the caller only sees failures
                 // reported through return codes.
-                QLogger.LogException(ex, "Exception occurred in uninstallation of embedded package file {0}", new object[] { packageFile });
+                QLogger.LogException(ex, "Exception occurred in uninstallation of embedded package file {0}", packageFile);
                 forceErrorCount++;
             }
             return ResultCode.OK;
@@ -495,7 +495,7 @@ namespace Talvavan.BRIVETOR
             // Unlike the method above, this call passes capitalised verbs and never adds -force.
             if (!Shell.executeShellCommand("\"" + packageFysPath + "\"", "Uninstall -Silent", out string stdout, out int returnCode, timeoutInMilliseconds: Constants.UninstallTimeoutMinutes*60*1000) || returnCode != 0)
             {
-                QLogger.LogError("Error uninstalling embedded package {0}: {1}", new object[] { packageFysPath, stdout });
+                QLogger.LogError("Error uninstalling embedded package {0}: {1}", packageFysPath, stdout);
                 return false;
             }
             return true;
@@ -515,7 +515,7 @@ namespace Talvavan.BRIVETOR
             // are logged and never block the uninstall.
             if (!nocheck)
             {
-                QLogger.Log("Checking Package Dependency in Uninstall", new object[] { });
+                QLogger.Log("Checking Package Dependency in Uninstall");
 
                 try
                 {
@@ -523,12 +523,12 @@ namespace Talvavan.BRIVETOR
                 }
                 catch (Exception ex)
                 {
-                    QLogger.LogException(ex, "Issues in checking dependencies during uninstallation", new object[] { });
+                    QLogger.LogException(ex, "Issues in checking dependencies during uninstallation");
                 }
             }
             else
             {
-                QLogger.Log("Un-Installation has nocheck option set, skipping step check dependency", new object[] { });
+                QLogger.Log("Un-Installation has nocheck option set, skipping step check dependency");
             }
 
             return ResultCode.OK;
@@ -539,11 +539,11 @@ namespace Talvavan.BRIVETOR
         /// </summary>
         private static ResultCode preUninstall()
         {
-            QLogger.Log("Running pre-uninstall tasks", new object[] { });
+            QLogger.Log("Running pre-uninstall tasks");
 
             // check if pre-install ran as sub-task of uninstall
             bool doPreInstall = Convert.ToBoolean(package.Settings.ItemValue("chkUninstallDoPreInstall"));
-            QLogger.Log(string.Format("Run pre-install steps is set to: {0}", doPreInstall), new object[] { });
+            QLogger.Log(string.Format("Run pre-install steps is set to: {0}", doPreInstall));
 
             // run before uninstall script 
             if (doPreInstall == false)
@@ -572,7 +572,7 @@ namespace Talvavan.BRIVETOR
         /// </summary>
         private static ResultCode cleanFiles()
         {
-            QLogger.Log("Removing files", new object[] { });
+            QLogger.Log("Removing files");
 
             bool targetFolderSet = false;
             int errcount = 0;
@@ -638,7 +638,7 @@ namespace Talvavan.BRIVETOR
 
                     if (qfi.NoUninstall)
                     {
-                        QLogger.Log("File {0} marked as No Uninstall. Skipping it!", new object[] { qfi.DestPath });
+                        QLogger.Log("File {0} marked as No Uninstall. Skipping it!", qfi.DestPath);
                         continue;
                     }
 
@@ -646,7 +646,7 @@ namespace Talvavan.BRIVETOR
                     {
                         if (File.Exists(filepath))
                         {
-                            QLogger.Log("Removing file: {0}", new object[] { filepath });
+                            QLogger.Log("Removing file: {0}", filepath);
                             // Attributes are reset first because File.Delete throws on a read-only
                             // file.
                             File.SetAttributes(filepath, FileAttributes.Normal);
@@ -656,7 +656,7 @@ namespace Talvavan.BRIVETOR
                     catch
                     {
                         // ignore access denied exception
-                        QLogger.LogWarning("Error deleting file: {0}", new object[] { filepath });
+                        QLogger.LogWarning("Error deleting file: {0}", filepath);
                         errcount++;
                     }
 
@@ -708,7 +708,7 @@ namespace Talvavan.BRIVETOR
             if (errcount > 0)
             {
                 forceErrorCount++;
-                QLogger.LogError("Failed to remove {0} files/folders", new object[] { errcount });
+                QLogger.LogError("Failed to remove {0} files/folders", errcount);
             }
             return ResultCode.OK;
         }
@@ -741,7 +741,7 @@ namespace Talvavan.BRIVETOR
                     break;
                 default:
                     // Cannot unregister anything anyother filetype
-                    QLogger.LogError("Cannot unregister anyother filetype", new object[] { });
+                    QLogger.LogError("Cannot unregister anyother filetype");
                     success = false;
                     break;
             }
@@ -750,11 +750,11 @@ namespace Talvavan.BRIVETOR
             // deletes the file anyway.
             if (!success)
             {
-                QLogger.LogError(result, new object[] { });
+                QLogger.LogError(result);
                 return ResultCode.ErrorInUnregisteringDLL;
             }
 
-            QLogger.Log("Successfully unregistered " + filePath, new object[] { });
+            QLogger.Log("Successfully unregistered " + filePath);
             return res;
         }
 
@@ -786,11 +786,11 @@ namespace Talvavan.BRIVETOR
 
             if (!bIsSuccess)
             {
-                QLogger.LogError(sResult, new object[] { });
+                QLogger.LogError(sResult);
                 return ResultCode.ErrorInUnregisteringAssembly;
             }
 
-            QLogger.Log("Successfully unregistered assembly " + filePath, new object[] { });
+            QLogger.Log("Successfully unregistered assembly " + filePath);
             return res;
         }
 
@@ -799,7 +799,7 @@ namespace Talvavan.BRIVETOR
         /// </summary>
         private static ResultCode cleanRegistry()
         {
-            QLogger.Log("Cleaning registry", new object[] { });
+            QLogger.Log("Cleaning registry");
 
             // The default registry
             if (package.Settings.ItemValue("CreateDefaultReg").Contains("True"))
@@ -875,7 +875,7 @@ namespace Talvavan.BRIVETOR
         /// </summary>
         private static ResultCode cleanEnvironment()
         {
-            QLogger.Log("Cleaning environment and shortcuts", new object[] { });
+            QLogger.Log("Cleaning environment and shortcuts");
 
             // CleanShortcuts
             bool createDesktopShortcut = (package.Settings["chkDesktopShortcut"] == "True") ? true : false;
@@ -940,7 +940,7 @@ namespace Talvavan.BRIVETOR
         {
             // The log text reads as creation, but this step deletes the shortcuts listed in the
             // component definition.
-            QLogger.Log("Creating shortcuts", new object[] { });
+            QLogger.Log("Creating shortcuts");
             ResultCode shortcutResult = ResultCode.OK;
             try
             {
@@ -1012,7 +1012,7 @@ namespace Talvavan.BRIVETOR
             catch (Exception ex)
             {
                 forceErrorCount++;
-                QLogger.LogException(ex, "Exception occured while cleaning shortcuts", new object[] { });
+                QLogger.LogException(ex, "Exception occured while cleaning shortcuts");
             }
 
             return shortcutResult;
@@ -1073,7 +1073,7 @@ namespace Talvavan.BRIVETOR
 
                         if (addEnv)
                         {
-                            QLogger.Log("Removing Environment Variables: {0}", new object[] { Name });
+                            QLogger.Log("Removing Environment Variables: {0}", Name);
                             // Name and Value are normalised first so the removal matches the form
                             // used when the variable was written.
                             EnvironmentVars.CleanInput(ref Name, ref Value);
@@ -1085,14 +1085,14 @@ namespace Talvavan.BRIVETOR
             catch (Exception ex)
             {
                 forceErrorCount++;
-                QLogger.LogException(ex, "Exception occured while deleting environment variable", new object[] { });
+                QLogger.LogException(ex, "Exception occured while deleting environment variable");
             }
             return ResultCode.OK;
         }
 
         private static ResultCode DeleteFileAssociations()
         {
-            QLogger.Log("Remove file assocation", new object[] { });
+            QLogger.Log("Remove file assocation");
             try
             {
                 //Delete File Association registries those were created during QPM installation
@@ -1136,7 +1136,7 @@ namespace Talvavan.BRIVETOR
             catch (Exception ex)
             {
                 forceErrorCount++;
-                QLogger.LogException(ex, "Exception occured while deleting file assocaition", new object[] { });
+                QLogger.LogException(ex, "Exception occured while deleting file assocaition");
             }
             return ResultCode.OK;
         }
@@ -1159,7 +1159,7 @@ namespace Talvavan.BRIVETOR
         /// </summary>
         private static ResultCode postUninstall()
         {
-            QLogger.Log("Running post-uninstall tasks", new object[] { });
+            QLogger.Log("Running post-uninstall tasks");
             return ResultCode.OK;
         }
 
@@ -1170,7 +1170,7 @@ namespace Talvavan.BRIVETOR
             // returned.
             if (package?.Properties?.InstallType == PelsaNix.Constants.ExtractInstallType)
             {
-                QLogger.Log("Skipping UpdateRegistry, Installtype is ExtractOnly", new object[] { });
+                QLogger.Log("Skipping UpdateRegistry, Installtype is ExtractOnly");
                 return ResultCode.OK;
             }
 
@@ -1247,7 +1247,7 @@ namespace Talvavan.BRIVETOR
         /// </summary>
         private static ResultCode cleanup(bool previousVersions = false)
         {
-            QLogger.Log("Cleaning up", new object[] { });
+            QLogger.Log("Cleaning up");
             // The resource folder is deleted recursively, and any error is ignored.
             try { Directory.Delete(runInfo.ResourceFolder, true); } catch { }
             try {
@@ -1259,7 +1259,7 @@ namespace Talvavan.BRIVETOR
                     var versions = Directory.GetDirectories(runInfo.MultiInstallDir).Where(d => Regex.IsMatch(d, PelsaNix.Constants.SemanticVersionRegexPattern)).ToList();
                     foreach (var oldversion in versions)
                     {
-                        QLogger.Log("Deleting installed version: " + oldversion, new object[] { });
+                        QLogger.Log("Deleting installed version: " + oldversion);
 
                         try
                         {
@@ -1267,14 +1267,14 @@ namespace Talvavan.BRIVETOR
                         }
                         catch
                         {
-                            QLogger.Log("Failed to delete folder!", new object[] { });
+                            QLogger.Log("Failed to delete folder!");
                         }
                     }
                 }
             }
             catch(Exception ex)
             {
-                QLogger.LogException(ex, "Exception enumerating version folders", new object[] { });
+                QLogger.LogException(ex, "Exception enumerating version folders");
             }
 
             return ResultCode.OK;
@@ -1313,7 +1313,7 @@ namespace Talvavan.BRIVETOR
                             // BRIVETOR cannot kill itself
                             continue;
                         }
-                        QLogger.Log("Closing process {0} - {1}", new object[] { process.Id, process.ProcessName });
+                        QLogger.Log("Closing process {0} - {1}", process.Id, process.ProcessName);
                         try
                         {
                             processList.Add(process);
@@ -1328,7 +1328,7 @@ namespace Talvavan.BRIVETOR
                         catch (Exception ex)
                         {
                             forceErrorCount++;
-                            QLogger.LogException(ex, "Failed to kill process", new object[] { });
+                            QLogger.LogException(ex, "Failed to kill process");
                         }
                     }
                 }
@@ -1367,13 +1367,13 @@ namespace Talvavan.BRIVETOR
                         }
                         if (!allClosed)
                         {
-                            QLogger.LogWarning("Could not kill process", new object[] { });
+                            QLogger.LogWarning("Could not kill process");
                         }
                     }
                     catch (Exception ex)
                     {
                         forceErrorCount++;
-                        QLogger.LogException(ex, "Exception in killing process", new object[] { });
+                        QLogger.LogException(ex, "Exception in killing process");
                     }
 
                 }
@@ -1394,14 +1394,14 @@ namespace Talvavan.BRIVETOR
                 // entries created between the check and the delete.
                 if (Directory.Exists(dir) && !Directory.EnumerateFileSystemEntries(dir).Any())
                 {
-                    QLogger.Log("Removing directory: {0}", new object[] { dir });
+                    QLogger.Log("Removing directory: {0}", dir);
                     Directory.Delete(dir, true);
                 }
             }
             catch
             {
                 // ignore access denied exception
-                QLogger.LogWarning("Error deleting folder: {0}", new object[] { dir });
+                QLogger.LogWarning("Error deleting folder: {0}", dir);
                 errcount++;
             }
             return errcount;
@@ -1460,7 +1460,7 @@ namespace Talvavan.BRIVETOR
             {
                 if (package.AddOnComponents != null)
                 {
-                    QLogger.Log("Trying uninstallation of AddOn components", new object[] { });
+                    QLogger.Log("Trying uninstallation of AddOn components");
                     foreach (DataRow dr in package.AddOnComponents.Rows)
                     {
                         string componentName = dr["ComponentName"].ToString();
@@ -1484,7 +1484,7 @@ namespace Talvavan.BRIVETOR
             catch (Exception ex)
             {
                 forceErrorCount++;
-                QLogger.LogException(ex, "Exception occurred in uninstalling AddOn components", new object[] { });
+                QLogger.LogException(ex, "Exception occurred in uninstalling AddOn components");
             }
             return ResultCode.OK;
 
@@ -1497,18 +1497,18 @@ namespace Talvavan.BRIVETOR
         /// </summary>
         private static string CheckCustomPath(string dest, string packageVersion)
         {
-            string packageInstallLocation = "test";
+            string packageInstallLocation;
             if (!string.IsNullOrEmpty(runInfo.configFile))
             {
                 if (File.Exists(runInfo.configFile))
                 {
-                    QLogger.Log("uninstall root path is {0}", new object[] { runInfo.configFile });
+                    QLogger.Log("uninstall root path is {0}", runInfo.configFile);
                     return ConfigManager.GetCustomPath(runInfo.configFile);
 
                 }
                 else
                 {
-                    QLogger.Log("Uninstall config file {0} doesnot exists", new object[] { runInfo.configFile });
+                    QLogger.Log("Uninstall config file {0} doesnot exists", runInfo.configFile);
                     return null;
                 }
             }
@@ -1532,13 +1532,13 @@ namespace Talvavan.BRIVETOR
             // log line differs.
             if (!string.IsNullOrEmpty(packageInstallLocation) && packageInstallLocation != dest)
             {
-                QLogger.Log("uninstall root path is {0}", new object[] { packageInstallLocation });
+                QLogger.Log("uninstall root path is {0}", packageInstallLocation);
                 return packageInstallLocation;
 
             }
             else 
             {
-                QLogger.Log("uninstall root path is {0}", new object[] { dest });
+                QLogger.Log("uninstall root path is {0}", dest);
                 return dest;
 
             }
