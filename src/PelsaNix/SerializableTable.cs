@@ -16,9 +16,6 @@ namespace PelsaNix
 
         public void ReadXml(XmlReader reader)
         {
-            var stringSerializer = new XmlSerializer(typeof(string));
-            var boolSerializer = new XmlSerializer(typeof(string));
-
             // An empty wrapper element has no end tag, so the reader must stop after Read or
             // ReadEndElement would fail.
             bool wasEmpty = reader.IsEmptyElement;
