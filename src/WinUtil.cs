@@ -55,7 +55,7 @@ public class WinUtil {
     public static extern bool EnableWow64FSRedirection(bool enable);
 
     // Sends F5 to the desktop list view so that the desktop is refreshed
-    public static void RefreshDesktop2()
+    public static void RefreshDesktop()
     {
         const int WM_KEYDOWN = 0x100;
         const int WM_KEYUP = 0x101;
@@ -84,7 +84,7 @@ public class WinUtil {
     {
         get
         {
-            return (WinUtil.GetConsoleWindow() == IntPtr.Zero) ? false : true;
+            return GetConsoleWindow() != IntPtr.Zero;
         }
     }
     #endregion Console Attach

@@ -99,8 +99,7 @@ namespace SessionMgmt.LIME
         {
             string programName = Util.GetTheRunningProgramName() + "-" + Util.GetTheOSName();
             string programVersion = Util.GetTheRunningProgramVersion();
-            string val = programName.Replace(" ", "") + "/" + programVersion;
-            return val;
+            return programName.Replace(" ", "") + "/" + programVersion;
         }
 
         public void ClearAccessTokens()
@@ -205,7 +204,7 @@ namespace SessionMgmt.LIME
                 }
                 else
                 {
-                    if (resp.respCode == (int)HttpStatusCode.Forbidden && jsonString.Contains("invalid_token") == true)
+                    if (resp.respCode == (int)HttpStatusCode.Forbidden && jsonString.Contains("invalid_token"))
                     {
                         resp.HasInvalidToken = true;
                     }
@@ -251,7 +250,7 @@ namespace SessionMgmt.LIME
                 }
                 else
                 {
-                    if (resp.respCode == (int)HttpStatusCode.Forbidden && jsonString.Contains("invalid_token") == true)
+                    if (resp.respCode == (int)HttpStatusCode.Forbidden && jsonString.Contains("invalid_token"))
                     {
                         resp.HasInvalidToken = true;
                     }
@@ -297,7 +296,7 @@ namespace SessionMgmt.LIME
                 }
                 else
                 {
-                    if (resp.respCode == (int)HttpStatusCode.Forbidden && jsonString.Contains("invalid_token") == true)
+                    if (resp.respCode == (int)HttpStatusCode.Forbidden && jsonString.Contains("invalid_token"))
                     {
                         resp.HasInvalidToken = true;
                     }

@@ -929,7 +929,7 @@ namespace Talvavan.BRIVETOR
             }
 
             // Notify the OS that File Association Registry has been changed
-            WinUtil.RefreshDesktop2();
+            WinUtil.RefreshDesktop();
             return ResultCode.OK;
         }
 
@@ -1005,7 +1005,7 @@ namespace Talvavan.BRIVETOR
                         }
                     }
                 }
-                WinUtil.RefreshDesktop2();
+                WinUtil.RefreshDesktop();
 
             }
 
@@ -1042,7 +1042,7 @@ namespace Talvavan.BRIVETOR
             }
 
             // Notify the OS that File Association Registry has been changed
-            WinUtil.RefreshDesktop2();
+            WinUtil.RefreshDesktop();
             return ResultCode.OK;
         }
 
