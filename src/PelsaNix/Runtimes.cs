@@ -740,7 +740,6 @@ namespace PelsaNix
             urlstr = "";
             try
             {
-                // A null BRIVETORAndroidNDK is replaced with an empty path.
                 if (!RegistryHelper.HKLMkeyExists(Constants.BRIVETORAndroidNDK))
                 {
                     writeRegKeyFramework(downloadPath);
